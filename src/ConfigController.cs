@@ -364,7 +364,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                             IList<IConnector> conList = deviceInfo.FindConnectors(slaveType, ConnectorRole.Slave);
                             foreach (IConnector con in conList)
                             {
-                                IList<IChannel4> channelList = ChannelDataBase.Create(con).LoadSlaveChannels(con);
+                                List<ModbusChannelItem> channelList = ChannelDataBase.Create(con).LoadSlaveChannels(con);
                                 // The limit is checked per slave connector: a slave with 10
                                 // channels against a maximum of 8 gives one error. The error names
                                 // the device, not the connector.
@@ -494,7 +494,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                             if (hasMaxChannels)
                             {
 
-                                IList<IChannel4> channelList = ChannelDataBase.Create(con).LoadSlaveChannels(con);
+                                List<ModbusChannelItem> channelList = ChannelDataBase.Create(con).LoadSlaveChannels(con);
                                 if (channelList.Count > maxChannels)
                                 {
                                     String text = String.Format("{0}: Max. number of Channels ({1}) exceeded !", deviceInfo.Object.MetaObject.Name, maxChannels);
@@ -579,6 +579,22 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
         {
             ParameterSetAdapter pa = new ParameterSetAdapter(con.HostParameterSet as IParameterSet2);
             return (uint)pa.ReadNumber<uint>(0x70001000L);
+        }
+
+        /// <summary>
+        /// The config version (parameter 0x70001000) of the Modbus slave connector in the
+        /// description the device is updated to; 0 when that description has none.
+        /// </summary>
+        private UInt32 GetTargetConfigVersion(DeviceCancelEventArgs e)
+        {
+            IDeviceObject newDevice = APEnvironment.DeviceRepository.GetDevice(e.NewDeviceIdentification);
+            if (newDevice == null)
+                return 0;
+            foreach (IConnector con in newDevice.Connectors)
+                if ((con.ModuleType == ModbusConstants.MODBUS_TCP_SLAVE_TYPE || con.ModuleType == ModbusConstants.MODBUSSLAVE_TYPE)
+                    && con.ConnectorRole == ConnectorRole.Slave)
+                    return GetConfigVersion(con);
+            return 0;
         }
 
         private static Int32 PrimaryProjectHandle

@@ -101,6 +101,21 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
         #region Methods
 
         /// <summary>
+        /// Takes frame and connector from the editor; the online handler is wired when the handle
+        /// is created.
+        /// </summary>
+        internal void register(AbstractDeviceEditor editor)
+        {
+            this.ConnectorEditorFrame = editor.ConnectorEditorFrame;
+            this.ConnectorId = editor.ConnectorId;
+        }
+
+        internal void unregister(AbstractDeviceEditor editor)
+        {
+            this.ConnectorEditorFrame = null;
+        }
+
+        /// <summary>
         /// Relies on Reload having already set _conneditorframe and _masterparams, since
         /// EnableButtons reads _masterparams. The handle can be recreated, so subscribing here is
         /// paired with unsubscribing in OnHandleDestroyed.

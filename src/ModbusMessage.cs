@@ -34,6 +34,11 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 			this._lPosition = position;
 		}
 
+		public ModbusMessage(Guid masterGuid, string message, Severity severity, Guid objectGuid)
+			: this(masterGuid, message, severity, objectGuid, 0L)
+		{
+		}
+
 		/// <summary>
 		/// Always -1, so the message is tied to no project handle.
 		/// </summary>

@@ -11,7 +11,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
     /// </summary>
     internal class ModbusTCPMasterEditorBase : AbstractDeviceEditor
     {
-        private readonly ModbusTCPMasterPage _configPage = new ModbusTCPMasterPage();
+        private readonly ModbusMasterPage _configPage = new ModbusMasterPage();
         
         private bool _bInit;
 

@@ -14,7 +14,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
     /// </summary>
     internal class ModbusTCPSlaveEditorBase : AbstractDeviceEditor
     {
-        private readonly ModbusTCPSlavePage _slaveConfigPage = new ModbusTCPSlavePage();
+        private readonly ModbusSlavePage _slaveConfigPage = new ModbusSlavePage();
         private readonly ModbusSlaveChannelPage _slaveChannelPage = new ModbusSlaveChannelPage();
         private readonly ModbusSlaveInitPage _initPage = new ModbusSlaveInitPage();
         private bool _bInit;

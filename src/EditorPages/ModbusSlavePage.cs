@@ -80,6 +80,18 @@ namespace  PELTELOR.ElreVia.DeviceEditorModbus.EditorPages
         }
         #endregion
 
+        internal void register(AbstractDeviceEditor editor)
+        {
+            ConnectorEditorFrame = editor.ConnectorEditorFrame;
+            ConnectorId = editor.ConnectorId;
+            ConnectorEditorFrame.OnlineStateChanged += OnOnlineStateChanged;
+        }
+
+        internal void unregister(AbstractDeviceEditor editor)
+        {
+            editor.ConnectorEditorFrame.OnlineStateChanged -= OnOnlineStateChanged;
+        }
+
         # region Private Methods
         /// <summary>
         /// Get's the parameters from the form an stores them in _slaveparams structure

@@ -62,7 +62,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.New
                 }
                 else
                 {
-                    item.usFunctionCode = (ushort)MBFunctionCode.Read_AO;
+                    item.usFunctionCode = (ushort)MBFunctionCode.ReadHoldingRegisters;
                 }
 
                 byte trigger = (byte)param.ReadNumber<byte>(ModbusConstants.SUBPARAM_NAME_TRIGGER);

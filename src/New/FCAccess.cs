@@ -27,8 +27,8 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.New
         {
             switch (functionCode)
             {
-                case MBFunctionCode.WriteCoil:
-                case MBFunctionCode.WriteRegister:
+                case MBFunctionCode.WriteSingleCoil:
+                case MBFunctionCode.WriteSingleRegister:
                 case MBFunctionCode.WriteMultipleCoils:
                 case MBFunctionCode.WriteMultipleRegisters:
                 case MBFunctionCode.ReadWriteMultipleRegisters:
@@ -45,8 +45,8 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.New
         {
             switch (functionCode)
             {
-                case MBFunctionCode.WriteCoil:
-                case MBFunctionCode.WriteRegister:
+                case MBFunctionCode.WriteSingleCoil:
+                case MBFunctionCode.WriteSingleRegister:
                     return true;
                 default:
                     return false;
