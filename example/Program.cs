@@ -42,7 +42,7 @@ namespace ModbusExample
                             break;
                         case "compile":
                             foreach (IMessage m in host.Compile())
-                                Console.WriteLine("{0}: {1}", m.Severity, m.Text);
+                                Console.WriteLine("{0}: {1} [{2}]", m.Severity, m.Text, host.ObjectMgr.ExistsObject(host.ProjectHandle, m.ObjectGuid) ? host.ObjectMgr.Get(host.ProjectHandle, m.ObjectGuid).Name : "-");
                             Console.WriteLine("compile: done");
                             break;
                         case "insert":

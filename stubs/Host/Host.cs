@@ -99,6 +99,9 @@ namespace PELTELOR.ElreVia.Host
         {
             new ProjectLoader(this).Load(XDocument.Load(path), PrimaryHandle);
             this.Engine.AddProject(new Project(PrimaryHandle, this.ProjectName), true);
+            // Library projects already loaded with the project are announced as the IDE does after a lazy load.
+            foreach (KeyValuePair<int, bool> lib in this.LibraryProjects.Where(l => l.Value).ToList())
+                this.LanguageModelMgr.RaiseAfterLazyLibraryLoad(lib.Key);
         }
 
         internal void AddLibraryProject(string id, bool loaded)
