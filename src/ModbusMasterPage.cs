@@ -171,12 +171,12 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
         }
 
         /// <summary>
-        /// Nothing is written unless an edit was seen. If a field does not convert, a message is
-        /// shown, _bChanged stays set and the stored parameters are untouched.
+        /// Nothing is written unless an edit was seen. If a field does not convert (also when only
+        /// an invalid edit was seen), a message is shown and the stored parameters are untouched.
         /// </summary>
         public void Save(bool bCommit)
         {
-            if (this._bChanged && this.GetMasterParamsFromForm())
+            if ((this._bChanged || this.errorProvider1.GetError(this._tbResponseTimeOut) != string.Empty || this.errorProvider1.GetError(this._tbTimeBetweenFrames) != string.Empty) && this.GetMasterParamsFromForm())
             {
                 this._modbushelper.SaveMasterParameters(this._conneditorframe, this._conn, this._masterparams);
                 this._bChanged = false;

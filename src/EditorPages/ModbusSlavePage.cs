@@ -65,7 +65,7 @@ namespace  PELTELOR.ElreVia.DeviceEditorModbus.EditorPages
         }
         public void Save(bool bCommit)				
         {
-            if (true == _bChanged)
+            if (true == _bChanged || errorProvider1.GetError(this._tbSlaveAddress) != string.Empty || errorProvider1.GetError(this._tbResponseTimeOut) != string.Empty)
             {
                 // On invalid input _bChanged stays true, so the next Save tries again with
                 // whatever the boxes hold then.
