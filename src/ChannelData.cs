@@ -400,7 +400,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
             // A fixed address on the first register while the parameter itself is automatic moves
             // that address onto the parameter and stops; the element and bit mappings are then not
             // applied.
-            if (mapping.registerMapping.Length > 0 && !mapping.registerMapping[0].AutomaticIecAddress && !fix)
+            if (mapping.registerMapping.Length > 0 && mapping.registerMapping[0] != null && !mapping.registerMapping[0].AutomaticIecAddress && !fix)
             {
                 ioParam.IoMapping.AutomaticIecAddress = false;
                 ioParam.IoMapping.IecAddress = mapping.registerMapping[0].IecAddress;
@@ -417,7 +417,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                 {
                     // A fixed address on the very first bit becomes the parameter's address; that
                     // bit is then marked automatic so only its variable mapping is copied.
-                    if (arrayIndex == 0 && bitOffset == 0 && !fix && !mapping.bitMapping[arrayIndex, bitOffset].AutomaticIecAddress) // first bit will fix the address
+                    if (arrayIndex == 0 && bitOffset == 0 && !fix && mapping.bitMapping[arrayIndex, bitOffset] != null && !mapping.bitMapping[arrayIndex, bitOffset].AutomaticIecAddress) // first bit will fix the address
                     {
                         ioParam.IoMapping.AutomaticIecAddress = false;
                         ioParam.IoMapping.IecAddress = mapping.bitMapping[arrayIndex, bitOffset].IecAddress;
@@ -460,7 +460,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
         {
             var fix = false;
             var baseAddress = 0u;
-            if (mapping.registerMapping.Length > 0)
+            if (mapping.registerMapping.Length > 0 && mapping.registerMapping[0] != null)
             {
                 fix = !mapping.registerMapping[0].AutomaticIecAddress;
                 if (fix)

@@ -703,6 +703,10 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 
                                         FBInstance fbInstance = new FBInstance();
                                         IRequiredLib4 driverLib = GetDriverLib(con);
+                                        // A slave connector without a required library cannot
+                                        // supply the block, so it is skipped.
+                                        if (driverLib == null)
+                                            continue;
                                         String deviceName = master.Object.MetaObject.Name;
 
                                         if (writeAccess)

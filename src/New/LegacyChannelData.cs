@@ -403,8 +403,8 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.New
                     int iRegNum = item.usReadOffset + i;
                     string strIODesc = presetFactory.CreateIODescription(item.usFunctionCode, iRegNum, AccessType.READ);
                     IStringRef iodescRef = stringTable.CreateStringRef("", "", strIODesc);
-                    // Read registers are Output channels and write registers Input channels.
-                    paramIO = (IParameter5)paramset.AddParameter(regiId, nameRef, iodescRef, AccessRight.ReadWrite, AccessRight.ReadWrite, ChannelType.Output, ModbusConstants.PARAM_TYPE_LOCAL_REGISTERBITS, null); 
+                    // Read registers are Input channels and write registers Output channels.
+                    paramIO = (IParameter5)paramset.AddParameter(regiId, nameRef, iodescRef, AccessRight.ReadWrite, AccessRight.ReadWrite, ChannelType.Input, ModbusConstants.PARAM_TYPE_LOCAL_REGISTERBITS, null); 
                     regiId++;
                 }
             }
@@ -415,7 +415,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.New
                     int iRegNum = item.usWriteOffset + i;
                     string strIODesc = presetFactory.CreateIODescription(item.usFunctionCode, iRegNum, AccessType.WRITE);
                     IStringRef iodescRef = stringTable.CreateStringRef("", "", strIODesc);
-                    paramIO = (IParameter5)paramset.AddParameter(regiId, nameRef, iodescRef, AccessRight.ReadWrite, AccessRight.ReadWrite, ChannelType.Input, ModbusConstants.PARAM_TYPE_LOCAL_REGISTERBITS, null);
+                    paramIO = (IParameter5)paramset.AddParameter(regiId, nameRef, iodescRef, AccessRight.ReadWrite, AccessRight.ReadWrite, ChannelType.Output, ModbusConstants.PARAM_TYPE_LOCAL_REGISTERBITS, null);
                     regiId++;
                 }
             }

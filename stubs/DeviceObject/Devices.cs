@@ -406,7 +406,7 @@ namespace PELTELOR.ElreVia.DeviceObject
         public ConnectorRole ConnectorRole { get; private set; }
         public ParameterSet Parameters { get; private set; }
         public DriverInfo Driver { get; private set; }
-        public CustomItemList Items { get; private set; }
+        public CustomItemList Items { get; internal set; }
         public DeviceObject Device { get; internal set; }
 
         /// <summary>The logical address the IDE gives the connector's IO module (its driver instance).</summary>

@@ -193,6 +193,8 @@ namespace PELTELOR.ElreVia.Host
                     device.AddConnector(newCon.Clone(device));
                     continue;
                 }
+                // The custom items are the description's own, so the new description's replace them.
+                con.Items = newCon.Items.Clone();
                 IUpdateDeviceParametersFactory factory = this.Instances<IUpdateDeviceParametersFactory>().LastOrDefault(f => f.GetMatch(device, con));
                 if (factory != null)
                     factory.StartUpdateParameters(device, con);
@@ -204,7 +206,9 @@ namespace PELTELOR.ElreVia.Host
                         if (factory == null || factory.AddParameter(con.Parameters, p))
                             con.Parameters.Add((Parameter)p.CloneElement());
                     }
-                    else if (factory != null && !factory.MergeParameter(con.Parameters, old, p))
+                    // A value the user cannot write (no offline Write right) is the description's own, so it
+                    // comes from the new description whatever the factory merges.
+                    else if ((factory != null && !factory.MergeParameter(con.Parameters, old, p)) || (p.GetAccessRight(false) & AccessRight.Write) == 0)
                     {
                         con.Parameters.RemoveParameter(p.Id);
                         con.Parameters.Add((Parameter)p.CloneElement());
