@@ -520,7 +520,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
             return null;
         }
 
-        internal void MoveChannel(ModbusChannelItem item, ModbusChannelItem item2, IConnector con, PresetFactory presetFactory)
+        public void MoveChannel(ModbusChannelItem item, ModbusChannelItem item2, IConnector con, PresetFactory presetFactory)
         {
             var paramTarget = (IParameter21)con.HostParameterSet.GetParameter(item2.uiParamID);
             var paramMover = (IParameter21)con.HostParameterSet.GetParameter(item.uiParamID);
@@ -539,14 +539,15 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                 var changeParam2 = ParamIDInfo.CreateReadID(item2.usFunctionCode, nr2, item2.usReadOffset);
                 var paramAfterChange2 = ParamIDInfo.CreateReadID(item2.usFunctionCode, nr1, item2.usReadOffset);
                 // The read parameters of both channels are swapped first, then the write
-                // parameters; each id is rebuilt from the channel's own function code and offset
-                // with the other channel's number.
+                // parameters and the trigger variables; each id is rebuilt from the channel's own
+                // function code and offset with the other channel's number.
                 ChangeParmeterID(con, changeParam, changeParam2, paramAfterChange, paramAfterChange2);
                 changeParam = ParamIDInfo.CreateWriteID(item.usFunctionCode, nr1, item.usWriteOffset);
                 paramAfterChange = ParamIDInfo.CreateWriteID(item.usFunctionCode, nr2, item.usWriteOffset);
                 changeParam2 = ParamIDInfo.CreateWriteID(item2.usFunctionCode, nr2, item2.usWriteOffset);
                 paramAfterChange2 = ParamIDInfo.CreateWriteID(item2.usFunctionCode, nr1, item2.usWriteOffset);
                 ChangeParmeterID(con, changeParam, changeParam2, paramAfterChange, paramAfterChange2);
+                ChangeParmeterID(con, ParamIDInfo.CreateTriggerID(nr1), ParamIDInfo.CreateTriggerID(nr2), ParamIDInfo.CreateTriggerID(nr2), ParamIDInfo.CreateTriggerID(nr1));
             }
         }
 

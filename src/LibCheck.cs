@@ -23,6 +23,11 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 
 		internal void AfterLazyLibraryLoad(object sender, EventArgs e)
 		{
+			LazyLibraryLoadEventArgs args = e as LazyLibraryLoadEventArgs;
+			if (args != null && !this.LoadedProjects.Contains(args.ProjectHandle))
+			{
+				this.LoadedProjects.Add(args.ProjectHandle);
+			}
 			if (this.ProjectLazyLoadFinished != null)
 			{
 				this.ProjectLazyLoadFinished(this, null);
@@ -439,8 +444,8 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 		}
 
 		/// <summary>
-		/// Handles of library projects regarded as loaded; filled from outside and read by
-		/// CheckIsLoaded.
+		/// Handles of library projects regarded as loaded; filled by AfterLazyLibraryLoad and read
+		/// by CheckIsLoaded.
 		/// </summary>
 		private List<int> _loadedProjects = new List<int>();
 		public List<int> LoadedProjects

@@ -479,7 +479,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 						}
 						ModbusChannelItem item2 = node.ItemData;
 					
-						var channelData = new ChannelData();
+						var channelData = this.channelData;
 						channelData.MoveChannel(item1, item2, con, this.presetFactory);
 				
 						// This stores the position the channel moves to. For example, a channel at
@@ -536,7 +536,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 						}
 						ModbusChannelItem item2 = node.ItemData;
 					
-						var channelData = new ChannelData();
+						var channelData = this.channelData;
                         channelData.MoveChannel(item1, item2, con, this.presetFactory);
 						selectList.Add(idx+1);
 					}

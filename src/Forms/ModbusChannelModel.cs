@@ -664,8 +664,8 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Forms
 						}
 						break;
 					case "ChannelName":
-						// Duplicate names are checked only for new channels; the ASCII check can
-						// then overwrite the duplicate-name message with its own result.
+						// Duplicate names are checked only for new channels; the ASCII check runs
+						// only when the name is not a duplicate, so it keeps that message.
 						if (this.ChannelName != null && this.IsChannelNameEditable)
 						{
 							if (this.ExistingChannelNames.Find(delegate(string name)
@@ -675,7 +675,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Forms
 							{
 								message = strings.ErrorChannelName;
 							}
-							if (LegacyConfig)
+							if (LegacyConfig && String.IsNullOrEmpty(message))
 							{
 								if (!Validator.CheckASCII(this.ChannelName, out message) || this.ChannelName.Contains("'"))
 								{

@@ -62,5 +62,14 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.New
         /// <param name="newItem">Item to update</param>
         /// <param name="presetFactory">Presets to select from</param>
         void UpdateSlaveChannel(IConnector con, ModbusChannelItem newItem, PresetFactory presetFactory);
+
+        /// <summary>
+        /// Swaps two entries on device, with all their parameters
+        /// </summary>
+        /// <param name="item">Item to move</param>
+        /// <param name="item2">Item whose place it takes</param>
+        /// <param name="con">Parent connector</param>
+        /// <param name="presetFactory">Presets to select from</param>
+        void MoveChannel(ModbusChannelItem item, ModbusChannelItem item2, IConnector con, PresetFactory presetFactory);
     }
 }

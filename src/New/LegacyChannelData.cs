@@ -87,6 +87,8 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.New
                         }
                         if (param.SubElements[ModbusConstants.SUBPARAM_NAME_TRIGGER].Value.Contains("CYCLIC"))
                             item.triggerType = TriggerType.CYCLIC;
+                        else if (param.SubElements[ModbusConstants.SUBPARAM_NAME_TRIGGER].Value.Contains("APPLICATION"))
+                            item.triggerType = TriggerType.APPLICATION;
                         else
                             item.triggerType = TriggerType.RISING_EDGE;
                         item.uiCycleTime = Convert.ToUInt32(param.SubElements[ModbusConstants.SUBPARAM_NAME_CYCLETIME].Value);
@@ -555,6 +557,28 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.New
             {                
                 DeleteUnusedRegisterParameters(paramset, newItem);
                 CreateSlaveChannel(con, newItem, presetFactory);
+            }
+        }
+
+        /// <summary>
+        /// Swaps the slots of two channels: each ID of one slot (config, trigger variable,
+        /// registers) and the ID at the same place in the other slot trade their parameters, so
+        /// each channel keeps its parameters with their mappings.
+        /// </summary>
+        public void MoveChannel(ModbusChannelItem item, ModbusChannelItem item2, IConnector con, PresetFactory presetFactory)
+        {
+            IParameterSet2 paramset = con.HostParameterSet as IParameterSet2;
+            for (uint i = 0; i < 100; i++)
+            {
+                IParameter2 param1 = paramset.GetParameter(item.uiParamID + i) as IParameter2;
+                IParameter2 param2 = paramset.GetParameter(item2.uiParamID + i) as IParameter2;
+                // param2 is parked on a temporary ID so that param1 can take its ID.
+                if (param2 != null)
+                    param2.SetParameterId(0xF0000000);
+                if (param1 != null)
+                    param1.SetParameterId(item2.uiParamID + i);
+                if (param2 != null)
+                    param2.SetParameterId(item.uiParamID + i);
             }
         }
 

@@ -45,6 +45,7 @@ namespace PELTELOR.ElreVia.Host
                 this.CompilerVersionMgr, this.TargetSettingsMgr, this.ManagedLibraryMgr, this.DeviceRepository })
                 registry.Add(service);
             registry.AddFactory(typeof(ILibraryPlaceholderResolution), () => new LibraryPlaceholderResolution());
+            MonoBindingRefresh.Install();
         }
 
         public MessageService MessageService { get; private set; }
@@ -99,6 +100,9 @@ namespace PELTELOR.ElreVia.Host
         {
             new ProjectLoader(this).Load(XDocument.Load(path), PrimaryHandle);
             this.Engine.AddProject(new Project(PrimaryHandle, this.ProjectName), true);
+            // The libraries the opened project loads are announced as the IDE does for a lazy load.
+            foreach (int handle in this.LibraryProjects.Where(p => p.Value).Select(p => p.Key).ToList())
+                this.LanguageModelMgr.RaiseAfterLazyLibraryLoad(handle);
         }
 
         internal void AddLibraryProject(string id, bool loaded)

@@ -1,0 +1,88 @@
+// Stand-in for the IDE's runtime: the IDE runs on .NET, where a Binding follows the data source's
+// INotifyPropertyChanged (the control is refreshed) and an ErrorProvider bound to the source asks
+// IDataErrorInfo for every bound property. Mono's WinForms does neither, so while the stand-in
+// runs under Mono this does both for every open form (looked for before each message): on each
+// PropertyChanged of a bound source the bindings on that source read their value again and the
+// source's IDataErrorInfo is asked for each bound property (the plug-in's models compute their
+// validity there).
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Windows.Forms;
+
+namespace PELTELOR.ElreVia.Host
+{
+    internal class MonoBindingRefresh : IMessageFilter
+    {
+        private static readonly HashSet<Form> s_attached = new HashSet<Form>();
+        private static bool s_installed;
+
+        /// <summary>Does nothing on .NET; under Mono attaches to each open form before the next message is handled.</summary>
+        public static void Install()
+        {
+            if (s_installed || Type.GetType("Mono.Runtime") == null)
+                return;
+            s_installed = true;
+            Application.AddMessageFilter(new MonoBindingRefresh());
+        }
+
+        public bool PreFilterMessage(ref Message m)
+        {
+            foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+                if (s_attached.Add(form))
+                    Attach(form);
+            return false;
+        }
+
+        private static void Attach(Form form)
+        {
+            List<Binding> bindings = new List<Binding>();
+            Collect(form, bindings);
+            foreach (INotifyPropertyChanged source in bindings.Select(Source).OfType<INotifyPropertyChanged>().Distinct().ToList())
+            {
+                bool busy = false;
+                PropertyChangedEventHandler handler = (s, e) =>
+                {
+                    if (busy)
+                        return;
+                    busy = true;
+                    try { Refresh(bindings, source); }
+                    finally { busy = false; }
+                };
+                source.PropertyChanged += handler;
+                form.FormClosed += (s, e) => { source.PropertyChanged -= handler; s_attached.Remove(form); };
+                handler(source, new PropertyChangedEventArgs(null));
+            }
+        }
+
+        private static void Refresh(List<Binding> bindings, object source)
+        {
+            IDataErrorInfo errors = source as IDataErrorInfo;
+            foreach (Binding b in bindings.Where(b => Source(b) == source))
+            {
+                // Not a list's selected value: Mono clears a list's typed text when the value is
+                // not in the list, .NET keeps it (the user's edit has already deselected there).
+                if (b.PropertyName != "SelectedValue")
+                    b.ReadValue();
+                if (errors != null)
+                {
+                    string unused = errors[b.BindingMemberInfo.BindingField];
+                }
+            }
+        }
+
+        private static object Source(Binding b)
+        {
+            BindingSource bs = b.DataSource as BindingSource;
+            return bs != null ? bs.DataSource : b.DataSource;
+        }
+
+        private static void Collect(Control control, List<Binding> into)
+        {
+            into.AddRange(control.DataBindings.Cast<Binding>());
+            foreach (Control child in control.Controls)
+                Collect(child, into);
+        }
+    }
+}
