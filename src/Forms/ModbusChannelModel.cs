@@ -700,7 +700,9 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Forms
 						return message;
 				}
 
-				if (String.IsNullOrEmpty(message))
+				// An empty length counts as an error of its property too, so checking another
+				// property afterwards does not make the channel valid again.
+				if (String.IsNullOrEmpty(message) && !emptyLength)
 				{
 					this.errorProperties.Remove(columnName);
 				}
