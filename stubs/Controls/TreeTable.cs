@@ -307,6 +307,8 @@ namespace PELTELOR.ElreVia.Controls.Controls
             _list.KeyDown += (s, e) => OnKeyDown(e);
             _list.KeyUp += (s, e) => OnKeyUp(e);
             _list.KeyPress += (s, e) => OnKeyPress(e);
+            // Enter belongs to the view (it reaches KeyPress), not to the form's accept button.
+            _list.PreviewKeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) { e.IsInputKey = true; } };
             _list.DoubleClick += (s, e) => OnDoubleClick(e);
             _list.MouseDoubleClick += OnListMouseDoubleClick;
             Controls.Add(_list);
