@@ -45,6 +45,7 @@ namespace PELTELOR.ElreVia.Host
                 this.CompilerVersionMgr, this.TargetSettingsMgr, this.ManagedLibraryMgr, this.DeviceRepository })
                 registry.Add(service);
             registry.AddFactory(typeof(ILibraryPlaceholderResolution), () => new LibraryPlaceholderResolution());
+            MonoBindingRefresh.Install();
         }
 
         public MessageService MessageService { get; private set; }
