@@ -76,7 +76,9 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
         {
             this.bUpdating = true;
             this._cbAccessType.SelectedValue = this.configModel.FunctionCode;
-            // we have to set the text manually in order to support user defined values for offset
+            // we have to set the text manually in order to support user defined values for offset;
+            // no preset stays selected, so that picking any preset changes the selection
+            this._cbWriteOffset.SelectedIndex = -1;
             this._cbWriteOffset.Text = this.configModel.WriteOffsetText;
             this.bUpdating = false;
 
@@ -105,6 +107,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
             try
             {
                 this.configModel.FunctionCode = item.FunctionCode;
+                this._cbWriteOffset.SelectedIndex = -1;
                 this._cbWriteOffset.Text = this.configModel.WriteOffsetText;
             }
             finally

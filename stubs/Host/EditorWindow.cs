@@ -98,6 +98,9 @@ namespace PELTELOR.ElreVia.Host
                 return;
             _onlineState = new OnlineState(app);
             _online.Checked = online;
+            // The IDE also tells each page that has an online appearance whether it is online.
+            foreach (IEditorPageAppearance3 page in (_editor != null ? _editor.Pages : new[] { _page }).OfType<IEditorPageAppearance3>())
+                page.IsOnline = online;
             if (this.OnlineStateChanged != null)
                 this.OnlineStateChanged(this, EventArgs.Empty);
         }
