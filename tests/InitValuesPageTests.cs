@@ -118,7 +118,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
         [Fact]
         public void InitDialogChecksWhatItsModelChecks()
         {
-            Host.Host host = TestHost.Start();
+            Host.Host host = TestHost.Start(d => Stored(d, "TCP_Slave_Legacy"));
             EditorWindow w;
             ModbusSlaveInitPage page = Open(host, "TCP_Slave", out w);
             List<string> seen = new List<string>();
@@ -277,9 +277,12 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
             return ((Connector)host.FindDevice(device).Connectors[0]).Parameters;
         }
 
+        /// <summary>Replaces the init values the sample stores for a device.</summary>
         private static void Stored(XDocument doc, string device, params XElement[] parameters)
         {
-            TestHost.Device(doc, device).Element("connector").Add(parameters);
+            XElement con = TestHost.Device(doc, device).Element("connector");
+            con.Elements("parameter").Where(p => (int)p.Attribute("id") >= 8020 && (int)p.Attribute("id") < 8100).Remove();
+            con.Add(parameters);
         }
 
         private static XElement Packed(int id, string name, int fc, int offset, int length, int value, string comment)
