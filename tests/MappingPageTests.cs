@@ -25,15 +25,15 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
             bool okWithEmptyLength = true;
             OnDialog(f =>
             {
-                proposed = Find<TextBox>(f, "_tbChannelName").Text;
-                Find<ComboBox>(f, "_cbAccessType").SelectedValue = MBFunctionCode.ReadHoldingRegisters;
-                Find<ComboBox>(f, "_cbReadOffset").SelectedIndex = 1;
-                Find<TextBox>(f, "_tbReadLength").Text = "";
-                okWithEmptyLength = Find<Button>(f, "ButtonOk").Enabled;
-                Find<TextBox>(f, "_tbReadLength").Text = "2";
-                Find<TextBox>(f, "_tbComment").Text = "position";
+                proposed = TestHost.Find<TextBox>(f, "_tbChannelName").Text;
+                TestHost.Find<ComboBox>(f, "_cbAccessType").SelectedValue = MBFunctionCode.ReadHoldingRegisters;
+                TestHost.Find<ComboBox>(f, "_cbReadOffset").SelectedIndex = 1;
+                TestHost.Find<TextBox>(f, "_tbReadLength").Text = "";
+                okWithEmptyLength = TestHost.Find<Button>(f, "ButtonOk").Enabled;
+                TestHost.Find<TextBox>(f, "_tbReadLength").Text = "2";
+                TestHost.Find<TextBox>(f, "_tbComment").Text = "position";
             });
-            Find<Button>(Page(w), "_btNewChannel").PerformClick();
+            TestHost.Find<Button>(Page(w), "_btNewChannel").PerformClick();
 
             Assert.Equal("Channel 0", proposed);
             Assert.False(okWithEmptyLength);
@@ -106,7 +106,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
             });
             LibManItem lib = ((LibManObject.LibManObject)host.FindObject("Library Manager").Object).Libraries.First(l => l.Name.StartsWith("ModbusTCP"));
             EditorWindow w = Open(host, "TCP_Slave");
-            Button newButton = Find<Button>(Page(w), "_btNewChannel");
+            Button newButton = TestHost.Find<Button>(Page(w), "_btNewChannel");
             Assert.Equal(10, Rows(w, 1).Length);
             // 200 is out of 11..128, so the limit is MAX_CHANNELS (10).
             Assert.False(newButton.Enabled);
@@ -137,9 +137,9 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
             Select(w, 0);
 
             host.MessageService.AnswerNextPrompt(PromptResult.No);
-            Find<Button>(Page(w), "_btDelete").PerformClick();
+            TestHost.Find<Button>(Page(w), "_btDelete").PerformClick();
             Assert.Equal(2, Rows(w, 1).Length);
-            Find<Button>(Page(w), "_btDelete").PerformClick();
+            TestHost.Find<Button>(Page(w), "_btDelete").PerformClick();
             Assert.Equal(new[] { "Keep" }, Rows(w, 1));
             w.Ok();
 
@@ -156,7 +156,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
             AddChannel(con, "Write", MBFunctionCode.WriteMultipleRegisters, TriggerType.RISING_EDGE, 100, 3);
             EditorWindow w = Open(host, "TCP_Slave");
             Select(w, 1);
-            Find<Button>(Page(w), "_btMoveUp").PerformClick();
+            TestHost.Find<Button>(Page(w), "_btMoveUp").PerformClick();
             Assert.Equal(new[] { "Write|" + strings.TriggerTypeRisingEdge, "Read|" + strings.TriggerTypeCyclic + ", t#100ms" }, Rows(w, 1, 3));
             Assert.Equal(0, Tree(w).SelectedNodes.Single().Index);
             w.Ok();
@@ -173,7 +173,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
             AddChannel(con, "Write", MBFunctionCode.WriteMultipleRegisters, TriggerType.APPLICATION, 100, 3);
             w = Open(host, "TCP_Slave_Legacy");
             Select(w, 2);
-            Find<Button>(Page(w), "_btMoveDown").PerformClick();
+            TestHost.Find<Button>(Page(w), "_btMoveDown").PerformClick();
             Assert.Equal(new[] { "Write|" + strings.TriggerTypeApplication, "Read|" + strings.TriggerTypeRisingEdge }, Rows(w, 1, 3).Skip(2));
             Assert.Equal(3, Tree(w).SelectedNodes.Single().Index);
             w.Ok();
@@ -233,16 +233,11 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
                 Application.DoEvents();
                 act(f);
                 Application.DoEvents();
-                Find<Button>(f, "ButtonOk").PerformClick();
+                TestHost.Find<Button>(f, "ButtonOk").PerformClick();
                 if (f.DialogResult == DialogResult.None)
                     f.DialogResult = DialogResult.Cancel;
             };
             timer.Start();
-        }
-
-        private static T Find<T>(Control parent, string name) where T : Control
-        {
-            return (T)parent.Controls.Find(name, true).Single();
         }
 
         private static Control Page(EditorWindow w)
@@ -252,7 +247,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
 
         private static TreeTableView Tree(EditorWindow w)
         {
-            return Find<TreeTableView>(Page(w), "_parametersTree");
+            return TestHost.Find<TreeTableView>(Page(w), "_parametersTree");
         }
 
         private static void Select(EditorWindow w, int row)

@@ -21,17 +21,6 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
             return window;
         }
 
-        private static T Find<T>(Control page, string name) where T : Control
-        {
-            return (T)page.Controls.Find(name, true).Single();
-        }
-
-        private static string Value(Host.Host host, long id)
-        {
-            IParameterSet set = ((IConnector)host.FindDevice("TCP_Master").Connectors[0]).HostParameterSet;
-            return set.Contains(id) ? set.GetParameter(id).Value : null;
-        }
-
         private static void RemoveFromDescription(XDocument doc, params string[] ids)
         {
             doc.Descendants("description").First(d => (string)d.Attribute("id") == "ModbusTCPMaster")
@@ -44,19 +33,19 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
             Host.Host host = TestHost.Start();
             ModbusMasterPage page;
             EditorWindow window = Open(host, out page);
-            Assert.Equal("1000", Find<TextBox>(page, "_tbResponseTimeOut").Text);
-            Assert.True(Find<RadioButton>(page, "_rbTransRTU").Checked);
+            Assert.Equal("1000", TestHost.Find<TextBox>(page, "_tbResponseTimeOut").Text);
+            Assert.True(TestHost.Find<RadioButton>(page, "_rbTransRTU").Checked);
 
-            Find<TextBox>(page, "_tbResponseTimeOut").Text = "2500";
-            Find<RadioButton>(page, "_rbTransASCII").Checked = true;
-            Find<CheckBox>(page, "_autoAckCheckBox").Checked = true;
+            TestHost.Find<TextBox>(page, "_tbResponseTimeOut").Text = "2500";
+            TestHost.Find<RadioButton>(page, "_rbTransASCII").Checked = true;
+            TestHost.Find<CheckBox>(page, "_autoAckCheckBox").Checked = true;
             window.Ok();
 
             Assert.True(window.Committed);
-            Assert.Equal("2500", Value(host, ModbusConstants.PARAM_ID_RESPONSETIMEOUT));
-            Assert.Equal("10", Value(host, ModbusConstants.PARAM_ID_TIMEBETWEENFRAMES));
-            Assert.Equal("'ASCII'", Value(host, ModbusConstants.PARAM_ID_TRANSMISSION));
-            Assert.Equal("TRUE", Value(host, ModbusConstants.PARAM_ID_RTU_AUTO_RESTART));
+            Assert.Equal("2500", TestHost.Value(host, "TCP_Master", ModbusConstants.PARAM_ID_RESPONSETIMEOUT));
+            Assert.Equal("10", TestHost.Value(host, "TCP_Master", ModbusConstants.PARAM_ID_TIMEBETWEENFRAMES));
+            Assert.Equal("'ASCII'", TestHost.Value(host, "TCP_Master", ModbusConstants.PARAM_ID_TRANSMISSION));
+            Assert.Equal("TRUE", TestHost.Value(host, "TCP_Master", ModbusConstants.PARAM_ID_RTU_AUTO_RESTART));
         }
 
         [Fact]
@@ -67,11 +56,11 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
             ModbusMasterPage page;
             EditorWindow window = Open(host, out page);
 
-            Assert.True(Find<RadioButton>(page, "_rbTransASCII").Checked);
-            Assert.False(Find<RadioButton>(page, "_rbTransRTU").Checked);
+            Assert.True(TestHost.Find<RadioButton>(page, "_rbTransASCII").Checked);
+            Assert.False(TestHost.Find<RadioButton>(page, "_rbTransRTU").Checked);
             window.Ok();
 
-            Assert.Equal("ASCII", Value(host, ModbusConstants.PARAM_ID_TRANSMISSION));
+            Assert.Equal("ASCII", TestHost.Value(host, "TCP_Master", ModbusConstants.PARAM_ID_TRANSMISSION));
         }
 
         [Fact]
@@ -81,21 +70,21 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
             ModbusMasterPage page;
             EditorWindow window = Open(host, out page);
             ErrorProvider errors = (ErrorProvider)typeof(ModbusMasterPage).GetField("errorProvider1", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(page);
-            TextBox frames = Find<TextBox>(page, "_tbTimeBetweenFrames");
+            TextBox frames = TestHost.Find<TextBox>(page, "_tbTimeBetweenFrames");
 
             frames.Text = "65535";
             Assert.Equal(string.Empty, errors.GetError(frames));
             frames.Text = "-1";
             Assert.NotEqual(string.Empty, errors.GetError(frames));
             // A valid edit of one field does not get written while the other is invalid.
-            Find<TextBox>(page, "_tbResponseTimeOut").Text = "2500";
+            TestHost.Find<TextBox>(page, "_tbResponseTimeOut").Text = "2500";
             frames.Text = "65536";
             Assert.NotEqual(string.Empty, errors.GetError(frames));
             window.Ok();
 
             Assert.Contains("Information: " + strings.ErrorInvalidParameter, host.MessageService.Log);
-            Assert.Equal("1000", Value(host, ModbusConstants.PARAM_ID_RESPONSETIMEOUT));
-            Assert.Equal("10", Value(host, ModbusConstants.PARAM_ID_TIMEBETWEENFRAMES));
+            Assert.Equal("1000", TestHost.Value(host, "TCP_Master", ModbusConstants.PARAM_ID_RESPONSETIMEOUT));
+            Assert.Equal("10", TestHost.Value(host, "TCP_Master", ModbusConstants.PARAM_ID_TIMEBETWEENFRAMES));
         }
 
         [Fact]
@@ -105,15 +94,15 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
             ModbusMasterPage page;
             EditorWindow window = Open(host, out page);
 
-            Assert.Equal("1000", Find<TextBox>(page, "_tbResponseTimeOut").Text);
-            Assert.False(Find<CheckBox>(page, "_autoAckCheckBox").Enabled);
-            Assert.False(Find<CheckBox>(page, "_autoAckCheckBox").Checked);
-            Find<TextBox>(page, "_tbTimeBetweenFrames").Text = "20";
+            Assert.Equal("1000", TestHost.Find<TextBox>(page, "_tbResponseTimeOut").Text);
+            Assert.False(TestHost.Find<CheckBox>(page, "_autoAckCheckBox").Enabled);
+            Assert.False(TestHost.Find<CheckBox>(page, "_autoAckCheckBox").Checked);
+            TestHost.Find<TextBox>(page, "_tbTimeBetweenFrames").Text = "20";
             window.Ok();
 
-            Assert.Equal("20", Value(host, ModbusConstants.PARAM_ID_TIMEBETWEENFRAMES));
-            Assert.Null(Value(host, ModbusConstants.PARAM_ID_RESPONSETIMEOUT));
-            Assert.Null(Value(host, ModbusConstants.PARAM_ID_RTU_AUTO_RESTART));
+            Assert.Equal("20", TestHost.Value(host, "TCP_Master", ModbusConstants.PARAM_ID_TIMEBETWEENFRAMES));
+            Assert.Null(TestHost.Value(host, "TCP_Master", ModbusConstants.PARAM_ID_RESPONSETIMEOUT));
+            Assert.Null(TestHost.Value(host, "TCP_Master", ModbusConstants.PARAM_ID_RTU_AUTO_RESTART));
         }
 
         [Fact]
@@ -122,8 +111,8 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
             Host.Host host = TestHost.Start();
             ModbusMasterPage page;
             EditorWindow window = Open(host, out page);
-            Control[] inputs = { Find<TextBox>(page, "_tbResponseTimeOut"), Find<TextBox>(page, "_tbTimeBetweenFrames"),
-                Find<RadioButton>(page, "_rbTransRTU"), Find<RadioButton>(page, "_rbTransASCII"), Find<CheckBox>(page, "_autoAckCheckBox") };
+            Control[] inputs = { TestHost.Find<TextBox>(page, "_tbResponseTimeOut"), TestHost.Find<TextBox>(page, "_tbTimeBetweenFrames"),
+                TestHost.Find<RadioButton>(page, "_rbTransRTU"), TestHost.Find<RadioButton>(page, "_rbTransASCII"), TestHost.Find<CheckBox>(page, "_autoAckCheckBox") };
 
             window.SetOnline(true);
             Assert.All(inputs, c => Assert.False(c.Enabled));
@@ -146,14 +135,14 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
             });
             ModbusMasterPage page;
             EditorWindow window = Open(host, out page);
-            Assert.False(Find<RadioButton>(page, "_rbTransASCII").Enabled);
+            Assert.False(TestHost.Find<RadioButton>(page, "_rbTransASCII").Enabled);
 
             window.SetOnline(true);
             window.SetOnline(false);
 
-            Assert.True(Find<TextBox>(page, "_tbResponseTimeOut").Enabled);
-            Assert.False(Find<RadioButton>(page, "_rbTransRTU").Enabled);
-            Assert.False(Find<RadioButton>(page, "_rbTransASCII").Enabled);
+            Assert.True(TestHost.Find<TextBox>(page, "_tbResponseTimeOut").Enabled);
+            Assert.False(TestHost.Find<RadioButton>(page, "_rbTransRTU").Enabled);
+            Assert.False(TestHost.Find<RadioButton>(page, "_rbTransASCII").Enabled);
             window.Close();
         }
     }

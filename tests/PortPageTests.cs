@@ -21,16 +21,6 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
             return window;
         }
 
-        private static T Get<T>(Control page, string name) where T : Control
-        {
-            return (T)page.Controls.Find(name, true).Single();
-        }
-
-        private static string Value(Host.Host host, long id)
-        {
-            return ((IConnector)host.FindDevice("Serial_Port").Connectors[0]).HostParameterSet.GetParameter(id).Value;
-        }
-
         /// <summary>Makes parameters of the sample port's description read-only.</summary>
         private static Action<XDocument> ReadOnly(params string[] ids)
         {
@@ -45,29 +35,29 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
             Host.Host host = TestHost.Start();
             ModbusPortPage page;
             EditorWindow window = Open(host, out page);
-            ComboBox baud = Get<ComboBox>(page, "_cbBaudrate");
-            ComboBox parity = Get<ComboBox>(page, "_cbParity");
+            ComboBox baud = TestHost.Find<ComboBox>(page, "_cbBaudrate");
+            ComboBox parity = TestHost.Find<ComboBox>(page, "_cbParity");
 
             // Bound to the parameter's enumeration, stored value selected; the sample's read-only stop bits are disabled.
             Assert.Equal(new[] { "1200 Baud", "2400 Baud", "4800 Baud", "9600 Baud", "19200 Baud", "38400 Baud", "57600 Baud", "115200 Baud" },
                 baud.Items.Cast<ExtEnumerationValue<uint>>().Select(v => v.VisibleName));
             Assert.Equal("19200 Baud", baud.Text);
             Assert.Equal("NONE", parity.Text);
-            Assert.Equal("8", Get<TextBox>(page, "_tbDataBits").Text);
-            Assert.False(Get<TextBox>(page, "_tbStopBits").Enabled);
-            Assert.True(baud.Enabled && parity.Enabled && Get<TextBox>(page, "_tbDataBits").Enabled);
+            Assert.Equal("8", TestHost.Find<TextBox>(page, "_tbDataBits").Text);
+            Assert.False(TestHost.Find<TextBox>(page, "_tbStopBits").Enabled);
+            Assert.True(baud.Enabled && parity.Enabled && TestHost.Find<TextBox>(page, "_tbDataBits").Enabled);
 
             baud.SelectedValue = 38400u;
             parity.SelectedItem = "EVEN";
-            Get<NumericUpDown>(page, "ComPortNumericUpDown").Value = 3;
+            TestHost.Find<NumericUpDown>(page, "ComPortNumericUpDown").Value = 3;
             window.Ok();
 
             Assert.True(window.Committed);
-            Assert.Equal("38400", Value(host, 1200));
-            Assert.Equal("'EVEN'", Value(host, 1201));
-            Assert.Equal("8", Value(host, 1202));
-            Assert.Equal("1", Value(host, 1203));
-            Assert.Equal("3", Value(host, 1204));
+            Assert.Equal("38400", TestHost.Value(host, "Serial_Port", 1200));
+            Assert.Equal("'EVEN'", TestHost.Value(host, "Serial_Port", 1201));
+            Assert.Equal("8", TestHost.Value(host, "Serial_Port", 1202));
+            Assert.Equal("1", TestHost.Value(host, "Serial_Port", 1203));
+            Assert.Equal("3", TestHost.Value(host, "Serial_Port", 1204));
         }
 
         [Fact]
@@ -78,7 +68,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
             EditorWindow window = Open(host, out page);
 
             foreach (string name in new[] { "_cbBaudrate", "_cbParity", "_tbDataBits", "_tbStopBits", "ComPortNumericUpDown" })
-                Assert.False(Get<Control>(page, name).Enabled, name);
+                Assert.False(TestHost.Find<Control>(page, name).Enabled, name);
             window.Close();
         }
 
@@ -88,8 +78,8 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
             Host.Host host = TestHost.Start();
             ModbusPortPage page;
             EditorWindow window = Open(host, out page);
-            NumericUpDown comPort = Get<NumericUpDown>(page, "ComPortNumericUpDown");
-            TextBox dataBits = Get<TextBox>(page, "_tbDataBits");
+            NumericUpDown comPort = TestHost.Find<NumericUpDown>(page, "ComPortNumericUpDown");
+            TextBox dataBits = TestHost.Find<TextBox>(page, "_tbDataBits");
 
             comPort.Value = 5;
             dataBits.Text = "abc";
@@ -99,8 +89,8 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
             Assert.Equal("8", dataBits.Text);
             Assert.Equal(1, comPort.Value);
             window.Ok();
-            Assert.Equal("1", Value(host, 1204));
-            Assert.Equal("8", Value(host, 1202));
+            Assert.Equal("1", TestHost.Value(host, "Serial_Port", 1204));
+            Assert.Equal("8", TestHost.Value(host, "Serial_Port", 1202));
         }
 
         [Fact]
@@ -109,14 +99,14 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
             Host.Host host = TestHost.Start();
             ModbusPortPage page;
             EditorWindow window = Open(host, out page);
-            Get<TextBox>(page, "_tbDataBits").Text = "256";
+            TestHost.Find<TextBox>(page, "_tbDataBits").Text = "256";
             window.Ok();
-            Assert.Equal("8", Value(host, 1202));
+            Assert.Equal("8", TestHost.Value(host, "Serial_Port", 1202));
 
             window = Open(host, out page);
-            Get<TextBox>(page, "_tbDataBits").Text = "255";
+            TestHost.Find<TextBox>(page, "_tbDataBits").Text = "255";
             window.Ok();
-            Assert.Equal("255", Value(host, 1202));
+            Assert.Equal("255", TestHost.Value(host, "Serial_Port", 1202));
         }
 
         [Fact]
@@ -125,11 +115,11 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
             Host.Host host = TestHost.Start(doc => TestHost.SetParameter(doc, "Serial_Port", 1, "1200", "14400"));
             ModbusPortPage page;
             EditorWindow window = Open(host, out page);
-            Assert.Equal(-1, Get<ComboBox>(page, "_cbBaudrate").SelectedIndex);
+            Assert.Equal(-1, TestHost.Find<ComboBox>(page, "_cbBaudrate").SelectedIndex);
 
-            Get<NumericUpDown>(page, "ComPortNumericUpDown").Value = 2;
+            TestHost.Find<NumericUpDown>(page, "ComPortNumericUpDown").Value = 2;
             window.Ok();
-            Assert.Equal("19200", Value(host, 1200));
+            Assert.Equal("19200", TestHost.Value(host, "Serial_Port", 1200));
         }
     }
 }

@@ -23,12 +23,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
 
         private static TextBox Box(ModbusTCPSlaveEditorBase editor, string name)
         {
-            return (TextBox)editor.Pages[0].Control.Controls.Find(name, true).Single();
-        }
-
-        private static string Value(Host.Host host, long id)
-        {
-            return ((IConnector)host.FindDevice("TCP_Slave").Connectors[0]).HostParameterSet.GetParameter(id).Value;
+            return TestHost.Find<TextBox>(editor.Pages[0].Control, name);
         }
 
         [Fact]
@@ -45,8 +40,8 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
             window.Ok();
 
             Assert.True(window.Committed);
-            Assert.Equal("12", Value(host, ModbusConstants.PARAM_ID_SLAVEADDRESS));
-            Assert.Equal("1000", Value(host, ModbusConstants.PARAM_ID_SLAVERESPONSETIMEOUT));
+            Assert.Equal("12", TestHost.Value(host, "TCP_Slave", ModbusConstants.PARAM_ID_SLAVEADDRESS));
+            Assert.Equal("1000", TestHost.Value(host, "TCP_Slave", ModbusConstants.PARAM_ID_SLAVERESPONSETIMEOUT));
             Assert.Empty(host.MessageService.Log);
         }
 
@@ -76,8 +71,8 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
             window.Ok();
 
             Assert.Equal(new[] { "Information: " + strings.ErrorInvalidParameter }, host.MessageService.Log);
-            Assert.Equal("2", Value(host, ModbusConstants.PARAM_ID_SLAVEADDRESS));
-            Assert.Equal("1000", Value(host, ModbusConstants.PARAM_ID_SLAVERESPONSETIMEOUT));
+            Assert.Equal("2", TestHost.Value(host, "TCP_Slave", ModbusConstants.PARAM_ID_SLAVEADDRESS));
+            Assert.Equal("1000", TestHost.Value(host, "TCP_Slave", ModbusConstants.PARAM_ID_SLAVERESPONSETIMEOUT));
         }
 
         [Fact]

@@ -33,6 +33,19 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
             return host;
         }
 
+        /// <summary>The control of that name below a page or form.</summary>
+        public static T Find<T>(System.Windows.Forms.Control parent, string name) where T : System.Windows.Forms.Control
+        {
+            return (T)parent.Controls.Find(name, true).Single();
+        }
+
+        /// <summary>The stored value of a parameter of a device's first connector, or null when it is missing.</summary>
+        public static string Value(Host.Host host, string device, long id)
+        {
+            PELTELOR.ElreVia.DeviceObject.IParameterSet set = ((PELTELOR.ElreVia.DeviceObject.IConnector)host.FindDevice(device).Connectors[0]).HostParameterSet;
+            return set.Contains(id) ? set.GetParameter(id).Value : null;
+        }
+
         /// <summary>The XML element of a device in the project file.</summary>
         public static XElement Device(XDocument doc, string name)
         {
