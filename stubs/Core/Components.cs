@@ -37,22 +37,12 @@ namespace PELTELOR.ElreVia.Core.Components
         void OnAllSystemInstancesAvailable();
     }
 
-    public interface IInstanceFactory
-    {
-        object GetSystemInstance(string name);
-    }
-
     /// <summary>The host's registry of created instances, keyed by type and system-interface name.</summary>
-    public class InstanceRegistry : IInstanceFactory
+    public class InstanceRegistry
     {
         private readonly List<object> _instances = new List<object>();
         private readonly Dictionary<string, object> _systemInstances = new Dictionary<string, object>();
         private readonly Dictionary<Type, Func<object>> _factories = new Dictionary<Type, Func<object>>();
-
-        public IList<object> Instances
-        {
-            get { return _instances; }
-        }
 
         /// <summary>Adds an instance; its SystemInterface names and its own type find it.</summary>
         public void Add(object instance)

@@ -148,10 +148,6 @@ namespace PELTELOR.ElreVia.Core.Objects
     {
         void BeginCompoundAction(string name);
         void EndCompoundAction();
-        bool CanUndo { get; }
-        bool CanRedo { get; }
-        void Undo();
-        void Redo();
     }
 
     public interface IObjectManager8
@@ -380,16 +376,6 @@ namespace PELTELOR.ElreVia.Core.Objects
         public IEnumerable<string> UndoSteps
         {
             get { return _undo.Select(s => s.Name); }
-        }
-
-        public bool CanUndo
-        {
-            get { return _undo.Count > 0; }
-        }
-
-        public bool CanRedo
-        {
-            get { return _redo.Count > 0; }
         }
 
         public void BeginCompoundAction(string name)

@@ -113,12 +113,6 @@ namespace PELTELOR.ElreVia.DeviceEditor
 
         public abstract void Save(bool bCommit);
 
-        /// <summary>The host calls this when a parameter of the connector changed outside the editor.</summary>
-        public void NotifyParameterChanged(object sender, ParameterChangedEventArgs e)
-        {
-            this.OnParameterChanged(sender, e);
-        }
-
         protected abstract void OnParameterChanged(object sender, ParameterChangedEventArgs e);
     }
 

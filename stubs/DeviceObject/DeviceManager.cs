@@ -32,11 +32,6 @@ namespace PELTELOR.ElreVia.DeviceObject
         public IDeviceIdentification NewDeviceIdentification { get; private set; }
         public Exception CancelReason { get; private set; }
 
-        public bool IsCancelled
-        {
-            get { return this.CancelReason != null; }
-        }
-
         public void Cancel(Exception reason)
         {
             this.CancelReason = reason;

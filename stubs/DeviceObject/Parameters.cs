@@ -67,30 +67,17 @@ namespace PELTELOR.ElreVia.DeviceObject
         }
     }
 
-    /// <summary>Texts of a device by namespace and identifier; a missing entry resolves to the default text.</summary>
+    /// <summary>Texts of a device by namespace and identifier; the sample devices carry no translations, so a text resolves to its default.</summary>
     public class StringTable : IStringTable3
     {
-        private readonly Dictionary<string, string> _texts = new Dictionary<string, string>();
-
         public IStringRef CreateStringRef(string stNamespace, string stIdentifier, string stDefault)
         {
             return new StringRef(stNamespace, stIdentifier, stDefault);
         }
 
-        public void Set(string stNamespace, string stIdentifier, string text)
-        {
-            _texts[stNamespace + "." + stIdentifier] = text;
-        }
-
         public string ResolveString(string stNamespace, string stIdentifier, string stDefault)
         {
-            string text;
-            return _texts.TryGetValue(stNamespace + "." + stIdentifier, out text) ? text : stDefault;
-        }
-
-        public string Resolve(IStringRef r)
-        {
-            return r == null ? string.Empty : this.ResolveString(r.Namespace, r.Identifier, r.Default);
+            return stDefault;
         }
     }
 
