@@ -80,7 +80,6 @@ namespace PELTELOR.ElreVia.Host
         {
             Connector con = new Connector((int)c.Attribute("id"), (int)c.Attribute("moduleType"),
                 (ConnectorRole)Enum.Parse(typeof(ConnectorRole), (string)c.Attribute("role")));
-            con.LogicalAddress = (uint?)c.Attribute("logicalAddress") ?? 0u;
             this.ApplyConnector(con, c);
             return con;
         }
@@ -88,6 +87,8 @@ namespace PELTELOR.ElreVia.Host
         /// <summary>Parameters, required libraries and custom items of a connector element, added to or overriding the connector's.</summary>
         private void ApplyConnector(Connector con, XElement c)
         {
+            if (c.Attribute("logicalAddress") != null)
+                con.LogicalAddress = (uint)c.Attribute("logicalAddress");
             foreach (XElement p in c.Elements("parameter"))
             {
                 long pid = ParseLong((string)p.Attribute("id"));
@@ -153,8 +154,6 @@ namespace PELTELOR.ElreVia.Host
                     device.AddConnector(con = this.CreateConnector(c));
                 else
                     this.ApplyConnector(con, c);
-                if (c.Attribute("logicalAddress") != null)
-                    con.LogicalAddress = (uint)c.Attribute("logicalAddress");
             }
             MetaObject meta = _host.ObjectMgr.Load(projectHandle, parentGuid, (string)d.Attribute("name"), device, Guid.NewGuid());
             foreach (XElement a in d.Elements("application"))
