@@ -76,15 +76,12 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
         {
             this.bUpdating = true;
             this._cbAccessType.SelectedValue = this.configModel.FunctionCode;
-            // we have to set the text manually in order to support user defined values for offset;
-            // no preset stays selected, so that picking any preset changes the selection
-            this._cbWriteOffset.SelectedIndex = -1;
+            // we have to set the text manually in order to support user defined values for offset
             this._cbWriteOffset.Text = this.configModel.WriteOffsetText;
             this.bUpdating = false;
 
             this._cbAccessType.SelectedIndexChanged += this._cbAccessType_SelectedIndexChanged;
             this._cbWriteOffset.TextChanged += this._cbWriteOffset_TextChanged;
-            this._cbWriteOffset.SelectedIndexChanged += this._cbWriteOffset_SelectedIndexChanged;
             this.configModel.PropertyChanged += this.ConfigModel_PropertyChanged;
 
             UpdateErrors();
@@ -107,17 +104,11 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
             try
             {
                 this.configModel.FunctionCode = item.FunctionCode;
-                this._cbWriteOffset.SelectedIndex = -1;
                 this._cbWriteOffset.Text = this.configModel.WriteOffsetText;
             }
             finally
             {
                 this.bUpdating = false;
-            }
-            // The new code can fix the length to 1, so the length field reads the model again.
-            foreach (Binding binding in this._tbLength.DataBindings)
-            {
-                binding.ReadValue();
             }
             UpdateErrors();
         }
@@ -127,20 +118,6 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
             if (!this.bUpdating)
             {
                 this.configModel.WriteOffsetText = this._cbWriteOffset.Text;
-                UpdateErrors();
-            }
-        }
-
-        /// <summary>
-        /// A picked preset sets its description as offset text, even where the combo box changes
-        /// its text only after this event.
-        /// </summary>
-        private void _cbWriteOffset_SelectedIndexChanged(object sender, EventArgs e)
-        {
-            PresetItem preset = this._cbWriteOffset.SelectedItem as PresetItem;
-            if (!this.bUpdating && preset != null)
-            {
-                this.configModel.WriteOffsetText = preset.Description;
                 UpdateErrors();
             }
         }

@@ -25,10 +25,11 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
             EditorWindow w;
             ModbusSlaveInitPage page = Open(host, "TCP_Slave", out w);
 
-            // The user picks the first preset of the slave from the offset list.
+            // The user picks the first preset of the slave from the offset list (already the
+            // selected item behind the shown offset, so only the text changes).
             Dialog(f =>
             {
-                ((ComboBox)Field(f, "_cbWriteOffset")).SelectedIndex = 0;
+                ((ComboBox)Field(f, "_cbWriteOffset")).Text = "Speed";
                 Set(f, "_tbLength", "2");
                 Set(f, "_tbDefaultValue", "500");
                 Set(f, "_tbComment", "speed init");

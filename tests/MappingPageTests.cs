@@ -27,27 +27,44 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
             {
                 proposed = TestHost.Find<TextBox>(f, "_tbChannelName").Text;
                 TestHost.Find<ComboBox>(f, "_cbAccessType").SelectedValue = MBFunctionCode.ReadHoldingRegisters;
-                TestHost.Find<ComboBox>(f, "_cbReadOffset").SelectedIndex = 1;
+                // The first preset is the selected item behind the shown "0x0000": picking it changes only the text.
+                TestHost.Find<ComboBox>(f, "_cbReadOffset").Text = "Speed";
                 TestHost.Find<TextBox>(f, "_tbReadLength").Text = "";
                 okWithEmptyLength = TestHost.Find<Button>(f, "ButtonOk").Enabled;
                 TestHost.Find<TextBox>(f, "_tbReadLength").Text = "2";
-                TestHost.Find<TextBox>(f, "_tbComment").Text = "position";
+                TestHost.Find<TextBox>(f, "_tbComment").Text = "speed";
+                // A cycle time that is no number keeps the last valid one.
+                TestHost.Find<TextBox>(f, "_tbCycleTime").Text = "x";
             });
             TestHost.Find<Button>(Page(w), "_btNewChannel").PerformClick();
 
             Assert.Equal("Channel 0", proposed);
             Assert.False(okWithEmptyLength);
-            Assert.Equal(new[] { "0|Channel 0|32|2|position" }, Rows(w, 0, 1, 4, 5, 9));
+            Assert.Equal(new[] { "0|Channel 0|16|2|speed" }, Rows(w, 0, 1, 4, 5, 9));
             w.Ok();
             IParameterSet set = ((IConnector)host.FindDevice("TCP_Slave").Connectors[0]).HostParameterSet;
             IParameter config = set.GetParameter(0x80010000);
             Assert.Equal("3", config.SubElements["FunctionCode"].Value);
-            Assert.Equal("16#20", config.SubElements["ReadOffset"].Value);
+            Assert.Equal("16#10", config.SubElements["ReadOffset"].Value);
             Assert.Equal("2", config.SubElements["ReadLength"].Value);
-            // The input array of FC 3 at address 32, its registers named from the preset.
-            IParameter input = set.GetParameter(0x83010020);
+            Assert.Equal("100", config.SubElements["CycleTime"].Value);
+            // The input array of FC 3 at address 16, its registers named from the preset.
+            IParameter input = set.GetParameter(0x83010010);
             Assert.Equal("Channel 0", input.VisibleName);
-            Assert.Equal(new[] { "Position", "0x0021" }, input.SubElements.Cast<IDataElement>().Select(e => e.Description));
+            Assert.Equal(new[] { "Speed", "0x0011" }, input.SubElements.Cast<IDataElement>().Select(e => e.Description));
+
+            // Legacy: a name that only differs in case from an existing channel's disables OK.
+            w = Open(host, "TCP_Slave_Legacy");
+            bool okWithDuplicateName = true;
+            OnDialog(f =>
+            {
+                TestHost.Find<TextBox>(f, "_tbChannelName").Text = "STATUS";
+                okWithDuplicateName = TestHost.Find<Button>(f, "ButtonOk").Enabled;
+            });
+            TestHost.Find<Button>(Page(w), "_btNewChannel").PerformClick();
+            Assert.False(okWithDuplicateName);
+            Assert.Equal(new[] { "Status", "Coils" }, Rows(w, 1));
+            w.Cancel();
         }
 
         [Fact]

@@ -1,14 +1,21 @@
 // Stand-in for the IDE's runtime: the IDE runs on .NET, where a Binding follows the data source's
 // INotifyPropertyChanged (the control is refreshed) and an ErrorProvider bound to the source asks
-// IDataErrorInfo for every bound property. Mono's WinForms does neither, so while the stand-in
-// runs under Mono this does both for every open form (looked for before each message): on each
-// PropertyChanged of a bound source the bindings on that source read their value again and the
-// source's IDataErrorInfo is asked for each bound property (the plug-in's models compute their
-// validity there).
+// IDataErrorInfo for every bound property, and for a binding's property each time that binding
+// has written a value. Mono's WinForms does neither, so while the stand-in runs under Mono this
+// does both for every open form (looked for before each message): on each PropertyChanged of a
+// bound source the bindings on that source read their value again and the source's
+// IDataErrorInfo is asked for each bound property (the plug-in's models compute their validity
+// there), and after a binding has written its value the source is asked for that property.
+// It also makes up for two more differences: Mono's Binding constructor drops its
+// formattingEnabled argument (every binding the plug-in makes passes true), so a text that does
+// not parse threw out of the message loop instead of keeping the source's value; and a ComboBox
+// raises no TextChanged when its text becomes an item's text again, .NET raises it whenever the
+// text changes.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 
 namespace PELTELOR.ElreVia.Host
@@ -39,6 +46,19 @@ namespace PELTELOR.ElreVia.Host
         {
             List<Binding> bindings = new List<Binding>();
             Collect(form, bindings);
+            foreach (Binding b in bindings)
+            {
+                b.FormattingEnabled = true;
+                IDataErrorInfo errors = Source(b) as IDataErrorInfo;
+                if (errors != null)
+                    b.BindingComplete += (s, e) =>
+                    {
+                        if (e.BindingCompleteContext == BindingCompleteContext.DataSourceUpdate)
+                        {
+                            string unused = errors[b.BindingMemberInfo.BindingField];
+                        }
+                    };
+            }
             foreach (INotifyPropertyChanged source in bindings.Select(Source).OfType<INotifyPropertyChanged>().Distinct().ToList())
             {
                 bool busy = false;
@@ -78,9 +98,25 @@ namespace PELTELOR.ElreVia.Host
             return bs != null ? bs.DataSource : b.DataSource;
         }
 
+        /// <summary>Raises the combo box's TextChanged after each change of its edit's text that Mono did not announce.</summary>
+        private static void FollowText(ComboBox combo)
+        {
+            Control edit = combo == null ? null : typeof(ComboBox).GetField("textbox_ctrl", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(combo) as Control;
+            if (edit == null)
+                return;
+            string announced = combo.Text;
+            combo.TextChanged += (s, e) => announced = combo.Text;
+            edit.TextChanged += (s, e) =>
+            {
+                if (combo.Text != announced)
+                    typeof(Control).GetMethod("OnTextChanged", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(combo, new object[] { EventArgs.Empty });
+            };
+        }
+
         private static void Collect(Control control, List<Binding> into)
         {
             into.AddRange(control.DataBindings.Cast<Binding>());
+            FollowText(control as ComboBox);
             foreach (Control child in control.Controls)
                 Collect(child, into);
         }
