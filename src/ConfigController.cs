@@ -464,15 +464,12 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                             compileErrors.Add(new ModbusMessage(master.ObjectGuid, text, Severity.Error, deviceInfo.ObjectGuid));
                         }
 
-                        if (!checkAddress)
-                            continue;
-
                         IList<IConnector> conList = deviceInfo.FindConnectors(slaveType, ConnectorRole.Slave);
 
                         foreach (IConnector con in conList)
                         {
                             IParameter addr = con.HostParameterSet.GetParameter(ModbusConstants.PARAM_ID_SLAVEADDRESS);
-                            if (addr != null)
+                            if (checkAddress && addr != null)
                             {
                                 ushort address = 0;
                                 if (ConvertIEC.TryParseNumeric<ushort>(addr.Value, out address))

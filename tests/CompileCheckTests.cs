@@ -105,15 +105,21 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
                 doc.Root.SetAttributeValue("compilerVersion", "3.3.5.0");
                 TestHost.SetParameter(doc, "Serial_Slave_2", 2, "1000", "1");
                 TestHost.SetParameter(doc, "TCP_Master", 1, "8000", "TRUE");
+                // 13 channels on a serial slave against the serial library's limit of 12.
+                doc.Descendants("libraryProjects").Elements().Last().SetAttributeValue("loaded", "true");
+                doc.Descendants("application").Elements("library").Last().Add(new XElement("parameter", new XAttribute("name", "MAX_MODBUS_CHANNELS"), new XAttribute("value", "12")));
+                for (uint i = 1; i <= 13; i++)
+                    TestHost.SetParameter(doc, "Serial_Slave_1", 2, "0x" + ParamIDInfo.CreateConfigID(i).ToString("X"), "");
             });
             Assert.Empty(host.Compile());
 
-            // 3.4.0: the packed check runs, the address check needs 3.4.1.
-            host.CompilerVersionMgr.Version = new Version(3, 4, 0, 0);
-            Assert.Equal(new[] { "TCP_Slave_Legacy does not support extended IO-Mapping. Please Update Device !" }, host.Compile().Select(x => x.Text));
+            // 3.4.0.9: the packed and channel checks run, the address check needs 3.4.1.
+            host.CompilerVersionMgr.Version = new Version(3, 4, 0, 9);
+            Assert.Equal(new[] { "TCP_Slave_Legacy does not support extended IO-Mapping. Please Update Device !", "Serial_Slave_1: Max. number of Channels (12) exceeded !" },
+                host.Compile().Select(x => x.Text));
 
             host.CompilerVersionMgr.Version = new Version(3, 4, 1, 0);
-            Assert.Equal(2, host.Compile().Count);
+            Assert.Equal(3, host.Compile().Count);
         }
     }
 }

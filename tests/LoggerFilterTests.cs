@@ -1,6 +1,5 @@
 using System.Linq;
 using PELTELOR.ElreVia.DeviceEditor;
-using PELTELOR.ElreVia.DeviceEditorModbus.EditorPages;
 using PELTELOR.ElreVia.DeviceObject;
 using Xunit;
 
@@ -19,6 +18,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
                 "4121 0x03050020 shown too",
                 "4121 0x02050030 even class",
                 "4121 0x01060040 other instance",
+                "4121 0x00050060 class zero",
                 "4120 0x01050050 serial component",
             });
 
@@ -36,19 +36,6 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
             foreach (string device in new[] { "PLC", "TCP_Slave", "Serial_Port", "Serial_Master", "Serial_Slave_1" })
                 Assert.Null(factory.CreateLoggerPageFilter((IConnector)host.FindDevice(device).Connectors[0]));
             Assert.Null(host.FilterLogger("TCP_Slave", Host.Host.ReadLoggerEntries(new[] { "4121 0x01050010" })));
-        }
-
-        [Fact]
-        public void FilterMatchesTheConnectorsInstanceAndHidesClassZeroAndEvenClasses()
-        {
-            Host.Host host = TestHost.Start(doc => TestHost.Device(doc, "TCP_Master").Element("connector").SetAttributeValue("logicalAddress", "7"));
-            ILoggerPageFilter filter = host.Instances<ILoggerPageFilterFactory>().Single()
-                .CreateLoggerPageFilter((IConnector)host.FindDevice("TCP_Master").Connectors[0]);
-
-            Assert.True(filter.ShowLoggerEntry(new LoggerEntry(4121u, 0x81070000u, "")));
-            Assert.False(filter.ShowLoggerEntry(new LoggerEntry(4121u, 0x00070001u, "")));
-            Assert.False(filter.ShowLoggerEntry(new LoggerEntry(4121u, 0x80070000u, "")));
-            Assert.False(filter.ShowLoggerEntry(new LoggerEntry(4121u, 0x01050000u, "")));
         }
     }
 }

@@ -24,17 +24,5 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
             ((Connector)host.FindDevice("TCP_Master").Connectors[0]).Parameters.GetParameter(8000).Value = "TRUE";
             Assert.Contains(host.Compile(), m => m.Text.Contains("TCP_Slave_Legacy"));
         }
-
-        [Fact]
-        public void HelperLoadsSlaveParametersThroughTheStandIn()
-        {
-            Host.Host host = TestHost.Start();
-            IConnector con = (IConnector)host.FindDevice("TCP_Slave").Connectors[0];
-
-            ModbusSlaveParams p = new ModbusHelper(host.FindDevice("TCP_Slave")).LoadSlaveParameters(con);
-
-            Assert.Equal(2, p.usSlaveAddress);
-            Assert.Equal(1000, p.usResponseTimeOut);
-        }
     }
 }

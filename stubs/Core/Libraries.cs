@@ -257,7 +257,6 @@ namespace PELTELOR.ElreVia.LibManObject
 
     public interface IManagedLibraryRepository
     {
-        string Name { get; }
     }
 
     public interface IManagedLibraryManager
@@ -268,11 +267,6 @@ namespace PELTELOR.ElreVia.LibManObject
     public class ManagedLibraryManager : IManagedLibraryManager, IManagedLibraryRepository
     {
         private readonly List<ManagedLibrary> _libraries = new List<ManagedLibrary>();
-
-        public string Name
-        {
-            get { return "System"; }
-        }
 
         /// <summary>Installs a library, named "Name, Version (Vendor)".</summary>
         public ManagedLibrary Install(string displayName)

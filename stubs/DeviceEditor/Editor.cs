@@ -86,14 +86,6 @@ namespace PELTELOR.ElreVia.DeviceEditor
 
     public class ParameterChangedEventArgs : EventArgs
     {
-        public ParameterChangedEventArgs(long parameterId, string value)
-        {
-            this.ParameterId = parameterId;
-            this.Value = value;
-        }
-
-        public long ParameterId { get; private set; }
-        public string Value { get; private set; }
     }
 
     /// <summary>An editor for one connector of a device: the host sets frame and connector, calls Reload, shows Pages and calls Save.</summary>

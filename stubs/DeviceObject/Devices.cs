@@ -25,7 +25,6 @@ namespace PELTELOR.ElreVia.DeviceObject
 
     public interface IModuleIdentification : IDeviceIdentification
     {
-        string ModuleId { get; }
     }
 
     public class DeviceIdentity : IDeviceIdentification
