@@ -104,12 +104,13 @@ namespace PELTELOR.ElreVia.Host
             Control edit = combo == null ? null : typeof(ComboBox).GetField("textbox_ctrl", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(combo) as Control;
             if (edit == null)
                 return;
+            MethodInfo onTextChanged = typeof(Control).GetMethod("OnTextChanged", BindingFlags.NonPublic | BindingFlags.Instance);
             string announced = combo.Text;
             combo.TextChanged += (s, e) => announced = combo.Text;
             edit.TextChanged += (s, e) =>
             {
                 if (combo.Text != announced)
-                    typeof(Control).GetMethod("OnTextChanged", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(combo, new object[] { EventArgs.Empty });
+                    onTextChanged.Invoke(combo, new object[] { EventArgs.Empty });
             };
         }
 
