@@ -10,7 +10,7 @@
 // formattingEnabled argument (every binding the plug-in makes passes true), so a text that does
 // not parse threw out of the message loop instead of keeping the source's value; and a ComboBox
 // raises no TextChanged when its text becomes an item's text again, .NET raises it whenever the
-// text changes.
+// text changes, nor takes the text of an item that is picked while already selected.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -98,7 +98,7 @@ namespace PELTELOR.ElreVia.Host
             return bs != null ? bs.DataSource : b.DataSource;
         }
 
-        /// <summary>Raises the combo box's TextChanged after each change of its edit's text that Mono did not announce.</summary>
+        /// <summary>Raises the combo box's TextChanged after each change of its edit's text that Mono did not announce, and sets a picked item's text.</summary>
         private static void FollowText(ComboBox combo)
         {
             Control edit = combo == null ? null : typeof(ComboBox).GetField("textbox_ctrl", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(combo) as Control;
@@ -111,6 +111,12 @@ namespace PELTELOR.ElreVia.Host
             {
                 if (combo.Text != announced)
                     onTextChanged.Invoke(combo, new object[] { EventArgs.Empty });
+            };
+            // Picking the item that is already selected behind a typed text leaves Mono's text as it was.
+            combo.SelectionChangeCommitted += (s, e) =>
+            {
+                if (combo.SelectedIndex >= 0 && combo.Text != combo.GetItemText(combo.SelectedItem))
+                    combo.Text = combo.GetItemText(combo.SelectedItem);
             };
         }
 
