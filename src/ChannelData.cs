@@ -398,14 +398,14 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
             bool fix = 
                 mapping.mapping != null && !mapping.mapping.AutomaticIecAddress;
             // A fixed address on the first register while the parameter itself is automatic moves
-            // that address onto the parameter and stops; the element and bit mappings are then not
-            // applied.
+            // that address onto the parameter; that register is then marked automatic so only its
+            // variable mapping is copied, as for the first bit below.
             if (mapping.registerMapping.Length > 0 && mapping.registerMapping[0] != null && !mapping.registerMapping[0].AutomaticIecAddress && !fix)
             {
                 ioParam.IoMapping.AutomaticIecAddress = false;
                 ioParam.IoMapping.IecAddress = mapping.registerMapping[0].IecAddress;
                 fix = true;
-                return;
+                mapping.registerMapping[0].AutomaticIecAddress = true;
             }
             // Only the smaller of the old and new register counts is copied, so added registers
             // start unmapped and dropped ones are discarded.

@@ -226,7 +226,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                 if (metaObj != null && metaObj.IsToModify)
                     APEnvironment.ObjectMgr.SetObject(metaObj, bModified);
             }
-            return false;
+            return bModified;
         }
 
         void OnCompile(object sender, CompileEventArgs e)

@@ -221,8 +221,10 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 			foreach (var project in APEnvironment.Engine.Projects.Projects)
 			{
 				// Project ids are compared to the lower-cased library name, so a match needs the
-				// id to be lower case.
-				if (project.Id == libManagerItem.Name.ToLowerInvariant())
+				// id to be lower case; a placeholder item is matched by its effective resolution.
+				IPlaceholderLibManItem placeholder = libManagerItem as IPlaceholderLibManItem;
+				if (project.Id == libManagerItem.Name.ToLowerInvariant()
+					|| (placeholder != null && placeholder.EffectiveResolution != null && placeholder.EffectiveResolution.DisplayName.ToLowerInvariant() == project.Id))
 				{
 					projectHandle = project.Handle;
 					// The project must also be in LoadedProjects; an open but unlisted project

@@ -129,20 +129,24 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                     this.configModel.ReadPresets);
                 this.errorProvider.SetError(this._cbReadOffset, errorMessage);
                 // OK is also driven by the IsValid binding and by ConfigModel_PropertyChanged.
-                // Whichever sets it last decides its state.
-                this.ButtonOk.Enabled = readPresetValid;
+                // Whichever sets it last decides its state, so the write offset and the model
+                // count here too.
+                this.ButtonOk.Enabled = readPresetValid && this.errorProvider.GetError(this._cbWriteOffset).Length == 0 && this.configModel.IsValid;
             };
 
-            this._cbReadOffset.Leave += delegate(object Sender, EventArgs s)
+            // Enter accepts the dialog without leaving the combo box, so OK commits as well.
+            EventHandler commitReadOffset = delegate(object Sender, EventArgs s)
             {
                 if (readPresetValid)
                 {
-                    // The numeric offset changes only on leaving the combo with valid text.
-                    // Invalid text leaves ReadOffset unchanged while ReadOffsetText keeps the raw
-                    // input.
+                    // The numeric offset changes only on leaving the combo or on OK with valid
+                    // text. Invalid text leaves ReadOffset unchanged while ReadOffsetText keeps the
+                    // raw input.
                     this.configModel.ReadOffset = readPreset;
                 }
             };
+            this._cbReadOffset.Leave += commitReadOffset;
+            this.ButtonOk.Click += commitReadOffset;
 
             if ((this._cbWriteOffset.SelectedItem as PresetItem) == null ||
                 (this._cbWriteOffset.SelectedItem as PresetItem).Offset != this.configModel.WriteOffset)
@@ -161,10 +165,10 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                     out writePreset, out errorMessage, 0, 65535,
                     this.configModel.WritePresets);
                 this.errorProvider.SetError(this._cbWriteOffset, errorMessage);
-                this.ButtonOk.Enabled = writePresetValid;                
+                this.ButtonOk.Enabled = writePresetValid && this.errorProvider.GetError(this._cbReadOffset).Length == 0 && this.configModel.IsValid;
             };
 
-            this._cbWriteOffset.Leave += delegate(object Sender, EventArgs s)
+            EventHandler commitWriteOffset = delegate(object Sender, EventArgs s)
             {
                 if (writePresetValid)
                 {
@@ -172,6 +176,8 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                     this.configModel.WriteOffset = writePreset;
                 }
             };
+            this._cbWriteOffset.Leave += commitWriteOffset;
+            this.ButtonOk.Click += commitWriteOffset;
 
             // Keeps OK in step with the model's validity after the dialog is shown.
             this.configModel.PropertyChanged += this.ConfigModel_PropertyChanged;            
@@ -212,6 +218,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
         {
             if (disposing)
             {
+                this.configModel.PropertyChanged -= this.ConfigModel_PropertyChanged;
                 if (components != null)
                 {
                     components.Dispose();

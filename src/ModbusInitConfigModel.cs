@@ -244,7 +244,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
          }
          if (bChanged)
          {
-            _model.RaiseChanged(new TreeTableModelEventArgs(this, nColumnIndex, this));
+            _model.RaiseChanged(this);
          }
          else
          {

@@ -333,7 +333,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 			}
 
 			// enough channels defined?
-			if (this._channels.Count == this.channelData.MaxChannels) //lint !e413
+			if (this._channels.Count >= this.channelData.MaxChannels) //lint !e413
 			{
 				APEnvironment.Engine.Frame.MessageService.Information(strings.ErrorMaxChannelsReached);
 				
@@ -563,7 +563,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 		{
 			ModbusChannelItem item = node.ItemData;
 			Forms.ModbusChannelModel model = this.InitModbusChannelModel(item, this._bUseExtendedFunctionSet, this._bLegacyConfig);
-			model.EditStyle = EditStyle.NEW;
+			model.EditStyle = EditStyle.COMPATIBLE;
 			ModbusChannelForm2 myModbusChannelForm = new ModbusChannelForm2(model);
 			if (myModbusChannelForm.ShowDialog(this) == DialogResult.OK)
 			{

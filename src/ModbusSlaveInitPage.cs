@@ -423,6 +423,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 				SelectNode((int)item.uiLine - 1);
 				SetProjectChange(sender, e);
 			}
+			dlg.Dispose();
 		}
 
 		private ModbusInitChannelModel CreateModbusInitChannelModel(ModbusInitItem item)
@@ -589,6 +590,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 						_parametersTree.EndUpdate();
 					}
 				}
+				dlg.Dispose();
 			}
 		}
 		#endregion
@@ -743,6 +745,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 			this._parametersTree.ToggleOnDblClk = false;
 			this._parametersTree.SelectionChanged += new System.EventHandler(this._parametersTree_SelectionChanged);
 			this._parametersTree.DoubleClick += new System.EventHandler(this._parametersTree_DoubleClick);
+			this._parametersTree.AfterEditAccepted += new TreeTableViewEditEventHandler(this._parametersTree_AfterEditAccepted);
 			this._parametersTree.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this._parametersTree_KeyPress);
 			this._parametersTree.KeyUp += new System.Windows.Forms.KeyEventHandler(this._parametersTree_KeyUp);
 			// 

@@ -43,12 +43,21 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
             Assert.StartsWith("Serial_Slave_2 does not support extended IO-Mapping", m.Text);
         }
 
-        [Fact]
-        public void ChannelLimitComesFromTheLoadedLibraryParameter()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ChannelLimitComesFromTheLoadedLibraryParameter(bool placeholder)
         {
             // 17 channels on TCP_Slave; the TCP library (MAX_MODBUS_CHANNELS 16) is loaded only later.
+            // The application may name it by a placeholder that resolves to it.
             Host.Host host = TestHost.Start(doc =>
             {
+                XElement lib = doc.Descendants("application").Elements("library").First();
+                if (placeholder)
+                {
+                    lib.SetAttributeValue("name", "#ModbusTCP");
+                    lib.SetAttributeValue("resolution", "ModbusTCP, 3.5.19.0 (Sample)");
+                }
                 TestHost.SetParameter(doc, "TCP_Master", 1, "8000", "TRUE");
                 TestHost.Device(doc, "TCP_Master").Elements("device").Last().Remove();
                 doc.Descendants("libraryProjects").Elements().First().SetAttributeValue("loaded", "false");

@@ -68,6 +68,80 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Tests
         }
 
         [Fact]
+        public void DialogOkNeedsBothOffsetsAndTheModelAndCommitsATypedOffset()
+        {
+            Host.Host host = TestHost.Start();
+            EditorWindow w = Open(host, "TCP_Slave");
+            List<bool> okStates = new List<bool>();
+            OnDialog(f =>
+            {
+                ComboBox read = TestHost.Find<ComboBox>(f, "_cbReadOffset"), write = TestHost.Find<ComboBox>(f, "_cbWriteOffset");
+                Button ok = TestHost.Find<Button>(f, "ButtonOk");
+                TestHost.Find<ComboBox>(f, "_cbAccessType").SelectedValue = MBFunctionCode.ReadWriteMultipleRegisters;
+                write.Text = "zz";
+                read.Text = "5";
+                okStates.Add(ok.Enabled);
+                write.Text = "7";
+                read.Text = "yy";
+                write.Text = "8";
+                okStates.Add(ok.Enabled);
+                read.Text = "9";
+                TestHost.Find<TextBox>(f, "_tbReadLength").Text = "";
+                read.Text = "10";
+                okStates.Add(ok.Enabled);
+                // OK right after typing the offset, as Enter does: 2 registers from 65535 are too many.
+                TestHost.Find<TextBox>(f, "_tbReadLength").Text = "2";
+                read.Text = "65535";
+            });
+            TestHost.Find<Button>(Page(w), "_btNewChannel").PerformClick();
+
+            Assert.Equal(new[] { false, false, false }, okStates);
+            Assert.Empty(Rows(w, 1));
+            w.Cancel();
+        }
+
+        [Fact]
+        public void EditKeepsTheChannelsMappings()
+        {
+            // Legacy: only the comment changes, so the configuration is updated in place and the
+            // registers keep their mapping; the name of an existing channel is locked.
+            Host.Host host = TestHost.Start();
+            ((IConnector)host.FindDevice("TCP_Slave_Legacy").Connectors[0]).HostParameterSet.GetParameter(9302).IoMapping.VariableMappings.AddMapping("gStatus", true);
+            EditorWindow w = Open(host, "TCP_Slave_Legacy");
+            Select(w, 0);
+            bool nameEditable = true;
+            OnDialog(f =>
+            {
+                nameEditable = TestHost.Find<TextBox>(f, "_tbChannelName").Enabled;
+                TestHost.Find<TextBox>(f, "_tbComment").Text = "edited";
+            });
+            TestHost.Find<Button>(Page(w), "_btEdit").PerformClick();
+            w.Ok();
+            IParameterSet set = ((IConnector)host.FindDevice("TCP_Slave_Legacy").Connectors[0]).HostParameterSet;
+            Assert.False(nameEditable);
+            Assert.Equal("'edited'", set.GetParameter(9300).SubElements["Comment"].Value);
+            Assert.Equal(1, set.GetParameter(9302).IoMapping.VariableMappings.Count);
+
+            // Packed: a new length rebuilds the input array; the first register's fixed address
+            // moves onto the array and the next register keeps its variable.
+            IConnector con = (IConnector)host.FindDevice("TCP_Slave").Connectors[0];
+            AddChannel(con, "Read", MBFunctionCode.ReadHoldingRegisters, TriggerType.CYCLIC, 16, 2);
+            IParameter input = con.HostParameterSet.GetParameter(ParamIDInfo.CreateReadID(3, 1, 16));
+            input.SubElements[0].IoMapping.AutomaticIecAddress = false;
+            input.SubElements[0].IoMapping.IecAddress = "%IW5";
+            input.SubElements[1].IoMapping.VariableMappings.AddMapping("gSecond", true);
+            w = Open(host, "TCP_Slave");
+            Select(w, 0);
+            OnDialog(f => TestHost.Find<TextBox>(f, "_tbReadLength").Text = "3");
+            TestHost.Find<Button>(Page(w), "_btEdit").PerformClick();
+            w.Ok();
+            input = ((IConnector)host.FindDevice("TCP_Slave").Connectors[0]).HostParameterSet.GetParameter(ParamIDInfo.CreateReadID(3, 1, 16));
+            Assert.Equal(3, input.SubElements.Count);
+            Assert.Equal("%IW5", input.IoMapping.IecAddress);
+            Assert.Equal(1, input.SubElements[1].IoMapping.VariableMappings.Count);
+        }
+
+        [Fact]
         public void ChannelModelRejectsWhatTheDialogMayNotSave()
         {
             ModbusChannelModel m = Model(true, MBFunctionCode.ReadHoldingRegisters);

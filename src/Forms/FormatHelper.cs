@@ -117,9 +117,9 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Forms
 				bool overflow;
 				if (TryParse<T>(txt, out numericValue, out overflow))
 				{
-					// When overflow is true the value is the default, which fails the range check
-					// here only if the minimum is above it.
-					if(numericValue.CompareTo(min) >= 0 && numericValue.CompareTo(max) <= 0)
+					// When overflow is true the value is only the default, so it never passes the
+					// range check.
+					if(!overflow && numericValue.CompareTo(min) >= 0 && numericValue.CompareTo(max) <= 0)
 					{
 						message = String.Empty;
 						return true;

@@ -10,7 +10,9 @@
 // formattingEnabled argument (every binding the plug-in makes passes true), so a text that does
 // not parse threw out of the message loop instead of keeping the source's value; and a ComboBox
 // raises no TextChanged when its text becomes an item's text again, .NET raises it whenever the
-// text changes, nor takes the text of an item that is picked while already selected.
+// text changes, nor takes the text of an item that is picked while already selected. Mono raises a
+// dialog's closing events as soon as its DialogResult is set, before the OK button's Click; .NET
+// after it, so a form is followed until it is hidden.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -71,7 +73,7 @@ namespace PELTELOR.ElreVia.Host
                     finally { busy = false; }
                 };
                 source.PropertyChanged += handler;
-                form.FormClosed += (s, e) => { source.PropertyChanged -= handler; s_attached.Remove(form); };
+                form.VisibleChanged += (s, e) => { if (!form.Visible) { source.PropertyChanged -= handler; s_attached.Remove(form); } };
                 handler(source, new PropertyChangedEventArgs(null));
             }
         }

@@ -78,8 +78,8 @@ namespace PELTELOR.ElreVia.DeviceEditor.Util
 			// control the online state
 			if (this.IsOnline())
 			{
-				//online already
-				this.FireStart();
+				//online already; a stopped application leaves the start pending, as on login
+				this.OnAfterApplicationLogin(this, null);
 			}
 		}
 
@@ -106,11 +106,13 @@ namespace PELTELOR.ElreVia.DeviceEditor.Util
 
 		private void OnBeforeApplicationLogout(object sender, OnlineCancelEventArgs e)
 		{
+			pending = false;
 			FireStop();
 		}
 
 		private void OnAfterDeviceLogout(object sender, OnlineEventArgs e)
 		{
+			pending = false;
 			FireStop();
 		}
 
@@ -119,9 +121,10 @@ namespace PELTELOR.ElreVia.DeviceEditor.Util
 			IOnlineApplication application = SystemInstances.OnlineMgr.GetApplication(e.GuidObject);
 			if (application != null) 
 			{
-				// Any application's state change is recorded, not only the active one's.
+				// Any application's state change is recorded, but only the active one's starts a
+				// pending monitoring.
 				operatingState = application.OperatingState;
-				if (pending)
+				if (pending && e.GuidObject == SystemInstances.Engine.Projects.PrimaryProject.ActiveApplication)
 				{
 					if ((operatingState & OperatingState.run) > 0)
 					{
