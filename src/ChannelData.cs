@@ -526,7 +526,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
             var paramMover = (IParameter21)con.HostParameterSet.GetParameter(item.uiParamID);
             if (paramMover != null && paramTarget != null)
             {
-                var temp = (uint)0xF0000000;
+                var temp = 0xF0000000;
                 // The mover is parked on a temporary id first so that the target can take the
                 // mover's id without two parameters ever sharing one id at the same time.
                 paramMover.SetParameterId(temp);
@@ -559,7 +559,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                 IParameter2 param2 = con.HostParameterSet.GetParameter(ID2) as IParameter2;
                 if (param1 != null && param2 != null)
                 {
-                    var temp = (uint)0xF0000000;
+                    var temp = 0xF0000000;
                     // Same three-step swap as in MoveChannel: param2 is parked on a temporary id
                     // so param1 can move onto an id param2 may still hold.
                     param2.SetParameterId(temp);
@@ -747,7 +747,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
             var paramset = new ParameterSetAdapter(con.HostParameterSet as IParameterSet2);
             // The version is stored in the parameter with id 0x70001000 and compares with the
             // ConfigVersion constants.
-            return (uint)paramset.ReadNumber<uint>(0x70001000L);
+            return paramset.ReadNumber<uint>(0x70001000L);
         }
 
         void UpdateTriggerVariable(IParameterSet2 paramset, ModbusChannelItem item, uint channelNr)
@@ -951,10 +951,10 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                     if (stParam.Exists)
                     {
                         var item = new ModbusInitItem();
-                        item.usFunctionCode = (ushort)stParam.ReadNumber<ushort>(ModbusConstants.SUBPARAM_NAME_FUNCTIONCODE);
-                        item.usWriteOffset = (ushort)stParam.ReadNumber<ushort>(ModbusConstants.SUBPARAM_NAME_WRITE_OFFSET);
-                        item.usLength = (ushort)stParam.ReadNumber<ushort>(ModbusConstants.SUBPARAM_NAME_WRITE_LENGTH);
-                        item.usDefaultValue = (ushort)stParam.ReadNumber<ushort>("InitValue");
+                        item.usFunctionCode = stParam.ReadNumber<ushort>(ModbusConstants.SUBPARAM_NAME_FUNCTIONCODE);
+                        item.usWriteOffset = stParam.ReadNumber<ushort>(ModbusConstants.SUBPARAM_NAME_WRITE_OFFSET);
+                        item.usLength = stParam.ReadNumber<ushort>(ModbusConstants.SUBPARAM_NAME_WRITE_LENGTH);
+                        item.usDefaultValue = stParam.ReadNumber<ushort>("InitValue");
                         item.stName = stParam.Parameter.VisibleName;
                         item.stComment = stParam.Parameter.UserComment;
                         // Lines are numbered from 1.

@@ -575,7 +575,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
         private UInt32 GetConfigVersion(IConnector con)
         {
             ParameterSetAdapter pa = new ParameterSetAdapter(con.HostParameterSet as IParameterSet2);
-            return (uint)pa.ReadNumber<uint>(0x70001000L);
+            return pa.ReadNumber<uint>(0x70001000L);
         }
 
         /// <summary>
@@ -763,9 +763,9 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                                             continue;
 
                                         FBInstance fbInstance = new FBInstance();
-                                        fbInstance.instanceType = (string)mappingFBParam.ReadString("FBType");
-                                        fbInstance.instanceTypeDiag = (string)mappingFBParam.ReadString("FBDiagType");
-                                        fbInstance.initMethodName = (string)mappingFBParam.ReadString("InitMethodName");
+                                        fbInstance.instanceType = mappingFBParam.ReadString("FBType");
+                                        fbInstance.instanceTypeDiag = mappingFBParam.ReadString("FBDiagType");
+                                        fbInstance.initMethodName = mappingFBParam.ReadString("InitMethodName");
                                         IRequiredLib4 driverLib = GetDriverLib(con);
                                         // A master connector without a required library cannot
                                         // supply the block, so it is skipped.
@@ -802,9 +802,9 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                                             continue;
 
                                         FBInstance fbInstance = new FBInstance();
-                                        fbInstance.instanceType = (string)mappingFBParam.ReadString("FBType");
-                                        fbInstance.instanceTypeDiag = (string)mappingFBParam.ReadString("FBDiagType");
-                                        fbInstance.initMethodName = (string)mappingFBParam.ReadString("InitMethodName");
+                                        fbInstance.instanceType = mappingFBParam.ReadString("FBType");
+                                        fbInstance.instanceTypeDiag = mappingFBParam.ReadString("FBDiagType");
+                                        fbInstance.initMethodName = mappingFBParam.ReadString("InitMethodName");
                                         IRequiredLib4 driverLib = GetDriverLib(con);
                                         if (driverLib == null)
                                             continue;

@@ -84,7 +84,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 			{
 				if (instanceDef == null)
 				{
-					((IRequiredLibsList2)(object)con.DriverInfo.RequiredLibs).RemoveRequiredLib(currentLib);
+					((IRequiredLibsList2)con.DriverInfo.RequiredLibs).RemoveRequiredLib(currentLib);
 				}
 				else
 				{
@@ -92,7 +92,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 					// added, after removing the old library entirely.
 					if (!CheckLibEqual(currentLib, requiredLib))
 					{
-						((IRequiredLibsList2)(object)con.DriverInfo.RequiredLibs).RemoveRequiredLib(currentLib);
+						((IRequiredLibsList2)con.DriverInfo.RequiredLibs).RemoveRequiredLib(currentLib);
 						CreateFB(AdjustRequiredLib(con.DriverInfo, requiredLib), instanceDef, instanceName);
 						return;
 					}
@@ -111,7 +111,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 		static void CreateFB(IRequiredLib4 targetLib, FBInstance fb, string instanceName)
 		{
 			// A null result skips setup, so nothing is configured and no error is raised.
-			IFbInstance4 fbInst = (IFbInstance4)(object)(targetLib.FbInstances as IFbInstanceList2).AddFbInstance(fb.instanceType, instanceName);
+			IFbInstance4 fbInst = (IFbInstance4)(targetLib.FbInstances as IFbInstanceList2).AddFbInstance(fb.instanceType, instanceName);
 			if (fbInst != null)
 			{
 				fbInst.Instance.CreateVariable = true;
@@ -135,7 +135,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 			
 			if (currentRequiredLib == null)
 			{
-				((IRequiredLibsList2)(object)driverInfo.RequiredLibs).AddRequiredLib(requiredLib.LibName, requiredLib.Vendor, requiredLib.Version, requiredLib.Identifier, requiredLib.PlaceHolderLib);
+				((IRequiredLibsList2)driverInfo.RequiredLibs).AddRequiredLib(requiredLib.LibName, requiredLib.Vendor, requiredLib.Version, requiredLib.Identifier, requiredLib.PlaceHolderLib);
 				foreach (IRequiredLib4 lib in driverInfo.RequiredLibs)
 				{
 					if (CheckLibEqual(requiredLib, lib))

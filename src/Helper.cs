@@ -122,7 +122,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                 // absent; any exception lands in the catch and the whole load returns null.
                 var parameterAdapter = new ParameterSetAdapter(conn.HostParameterSet as IParameterSet2);
 
-                _masterparams.baudrate = (uint)parameterAdapter.ReadNumber<uint>(ModbusConstants.PARAM_ID_BAUDRATE);
+                _masterparams.baudrate = parameterAdapter.ReadNumber<uint>(ModbusConstants.PARAM_ID_BAUDRATE);
 
                 if (conn.HostParameterSet.Contains(ModbusConstants.PARAM_ID_MEDIUM))
                 {

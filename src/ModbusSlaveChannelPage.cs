@@ -437,7 +437,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 				}
 
 				// Only the first selected node is edited, even when several are selected.
-				ModbusNode selectedNode = (ModbusNode)selectedNodes[0];
+				ModbusNode selectedNode = selectedNodes[0];
 					
 				this.EditModbusNode(selectedNode);
 			}
@@ -466,7 +466,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 				// were before any move was written.
 				for (int i=0; i<selectedNodes.Length;i++)
 				{
-					ModbusNode selectedNode = (ModbusNode)selectedNodes[i];
+					ModbusNode selectedNode = selectedNodes[i];
 					int idx = _parametersTree.GetViewNode(selectedNode).Index;
 					// Row 0 cannot move up; it is only kept selected.
 					if (idx>0)
@@ -522,7 +522,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 				List<int> selectList = new List<int>();
 				for (int i=selectedNodes.Length - 1; i >= 0; i--)
 				{
-					ModbusNode selectedNode = (ModbusNode)selectedNodes[i];
+					ModbusNode selectedNode = selectedNodes[i];
 					int idx = _parametersTree.GetViewNode(selectedNode).Index;
 					// The last row cannot move down, because the bound is the number of root
 					// nodes.

@@ -135,8 +135,8 @@ namespace  PELTELOR.ElreVia.DeviceEditorModbus.EditorPages
             // the page changed when it has only loaded stored values.
             _bReloadActive = true;
             _slaveparams = this._modbushelper.LoadSlaveParameters(_conn);
-            _tbSlaveAddress.Text = Convert.ToString((Int32)_slaveparams.usSlaveAddress, 10);
-            _tbResponseTimeOut.Text = Convert.ToString((Int32)_slaveparams.usResponseTimeOut, 10);
+            _tbSlaveAddress.Text = Convert.ToString(_slaveparams.usSlaveAddress, 10);
+            _tbResponseTimeOut.Text = Convert.ToString(_slaveparams.usResponseTimeOut, 10);
             _bReloadActive = false;
         }
 

@@ -164,7 +164,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Forms
 					// value that does not fit T sets overflow.
 					if (Int64.TryParse(hexString.Substring(2), System.Globalization.NumberStyles.HexNumber, null, out result))
 					{
-						IConvertible outVal = (IConvertible)result;
+						IConvertible outVal = result;
 						try
 						{
 							numericValue = (T)outVal.ToType(typeof(T), null);

@@ -53,9 +53,9 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.New
                 ModbusChannelItem item = new ModbusChannelItem();
                 item.editstyle = EditStyle.UNCHANGED;
 
-                item.uiCycleTime = (uint)param.ReadNumber<uint>(ModbusConstants.SUBPARAM_NAME_CYCLETIME);
+                item.uiCycleTime = param.ReadNumber<uint>(ModbusConstants.SUBPARAM_NAME_CYCLETIME);
 
-                ushort fc = (ushort)param.ReadNumber<ushort>(ModbusConstants.SUBPARAM_NAME_FUNCTIONCODE);
+                ushort fc = param.ReadNumber<ushort>(ModbusConstants.SUBPARAM_NAME_FUNCTIONCODE);
                 if (IsValidFunctionCode(fc))
                 {
                     item.usFunctionCode = fc;
@@ -65,7 +65,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.New
                     item.usFunctionCode = (ushort)MBFunctionCode.ReadHoldingRegisters;
                 }
 
-                byte trigger = (byte)param.ReadNumber<byte>(ModbusConstants.SUBPARAM_NAME_TRIGGER);
+                byte trigger = param.ReadNumber<byte>(ModbusConstants.SUBPARAM_NAME_TRIGGER);
                 // The stored trigger byte is 6 for rising edge and 5 for cyclic. Any other value,
                 // including 0, falls back to the application trigger.
                 if (trigger == 6)
@@ -81,13 +81,13 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.New
                     item.triggerType = TriggerType.APPLICATION;
                 }
 
-                item.uiCycleTime = (uint)param.ReadNumber<uint>(ModbusConstants.SUBPARAM_NAME_CYCLETIME);
-                item.usReadOffset = (ushort)param.ReadNumber<ushort>(ModbusConstants.SUBPARAM_NAME_READ_OFFSET);
-                item.usReadLength = (ushort)param.ReadNumber<ushort>(ModbusConstants.SUBPARAM_NAME_READ_LENGTH);
+                item.uiCycleTime = param.ReadNumber<uint>(ModbusConstants.SUBPARAM_NAME_CYCLETIME);
+                item.usReadOffset = param.ReadNumber<ushort>(ModbusConstants.SUBPARAM_NAME_READ_OFFSET);
+                item.usReadLength = param.ReadNumber<ushort>(ModbusConstants.SUBPARAM_NAME_READ_LENGTH);
                 item.bKeepLastValue = (bool)param.ReadBool(ModbusConstants.SUBPARAM_NAME_ERROR_HANDLING);
 
-                item.usWriteOffset = (ushort)param.ReadNumber<ushort>(ModbusConstants.SUBPARAM_NAME_WRITE_OFFSET);
-                item.usWriteLength = (ushort)param.ReadNumber<ushort>(ModbusConstants.SUBPARAM_NAME_WRITE_LENGTH);
+                item.usWriteOffset = param.ReadNumber<ushort>(ModbusConstants.SUBPARAM_NAME_WRITE_OFFSET);
+                item.usWriteLength = param.ReadNumber<ushort>(ModbusConstants.SUBPARAM_NAME_WRITE_LENGTH);
 
                 item.stName = param.Parameter.VisibleName;
                 item.stComment = param.Parameter.UserComment;
@@ -105,7 +105,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.New
         {
             long configParamID = ParamIDInfo.CreateConfigID(channelNr);
 
-            IParameter5 configParam = (IParameter5)(object)((IParameterSet)paramset).GetParameter(configParamID);
+            IParameter5 configParam = (IParameter5)((IParameterSet)paramset).GetParameter(configParamID);
             if (configParam != null)
             {
                 UpdateConfigParameter(paramset, configParam, item);
@@ -126,7 +126,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.New
             IStringTable table = paramset.StringTable;
             IStringRef name = table.CreateStringRef("", "", item.stName);
             IStringRef sectionRef = table.CreateStringRef("", "", ModbusConstants.PARAM_NAME_CHANNEL_CONFIG);
-            IParameter5 configParam = (IParameter5)(object)paramset.AddParameter(configParamID, name, sectionRef, AccessRight.ReadWrite, AccessRight.ReadWrite, ChannelType.None, ModbusConstants.PARAM_TYPE_LOCAL_CHANNEL_PACKED, null);
+            IParameter5 configParam = (IParameter5)paramset.AddParameter(configParamID, name, sectionRef, AccessRight.ReadWrite, AccessRight.ReadWrite, ChannelType.None, ModbusConstants.PARAM_TYPE_LOCAL_CHANNEL_PACKED, null);
 
             UpdateConfigParameter(paramset, configParam, item);
 

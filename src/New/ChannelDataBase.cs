@@ -86,7 +86,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.New
             foreach (ModbusChannelItem item in legacyData.LoadSlaveChannels(con))
             {
                 // Fix Param IDs
-                uint channelNr = (((uint)item.uiParamID - 9300) / 100) + 1;
+                uint channelNr = ((item.uiParamID - 9300) / 100) + 1;
 
                 IParameterSet2 paramset = (IParameterSet2)con.HostParameterSet;
 
@@ -96,7 +96,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.New
                 // Each legacy channel owns the 100 IDs starting at its config ID. Offset 1 is the
                 // trigger, and offsets 2 and up are mapped variables. Input channels get
                 // consecutive read offsets and all others consecutive write offsets, in ID order.
-                for (uint id = (uint)item.uiParamID; id < item.uiParamID + 100; id++)
+                for (uint id = item.uiParamID; id < item.uiParamID + 100; id++)
                 {
                     var p = paramset.GetParameter(id) as IParameter2;
                     if (p != null)

@@ -296,7 +296,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.New
             if (bUseExtendedFunctionSet)
             {
                 param = (IParameter5)paramset.AddParameter(lParamID, nameRef, comRef, AccessRight.ReadWrite, AccessRight.ReadWrite, ChannelType.Variable, ModbusConstants.PARAM_TYPE_LOCAL_CHANNEL2, null);
-                param.SubElements[ModbusConstants.SUBPARAM_NAME_FUNCTIONCODE].Value = Convert.ToString((int)item.usFunctionCode, 10);
+                param.SubElements[ModbusConstants.SUBPARAM_NAME_FUNCTIONCODE].Value = Convert.ToString(item.usFunctionCode, 10);
 
             }
             else
@@ -331,7 +331,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.New
             param.SubElements[ModbusConstants.SUBPARAM_NAME_COMMENT].Value = WrapInHighCommas(item.stComment);
             param.SubElements[ModbusConstants.SUBPARAM_NAME_READ_OFFSET].Value = conv.GetInteger(item.usReadOffset, TypeClass.Integer);
             if (bUseExtendedFunctionSet)
-                param.SubElements[ModbusConstants.SUBPARAM_NAME_FUNCTIONCODE].Value = Convert.ToString((int)item.usFunctionCode, 10);
+                param.SubElements[ModbusConstants.SUBPARAM_NAME_FUNCTIONCODE].Value = Convert.ToString(item.usFunctionCode, 10);
             if (item.bKeepLastValue)
                 param.SubElements[ModbusConstants.SUBPARAM_NAME_ERROR_HANDLING].Value = "'TRUE'";
             else
