@@ -525,7 +525,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
             // Channel conversion runs only when the update crosses the 0x03050100 config-version
             // threshold, from below it to at or above it. Updates that stay on one side, or go
             // downward, leave the mappings as they are.
-            if (configVersion < 0x03050100u && targetConfigVersion >= 0x03050100u)
+            if (configVersion < ChannelData.ConfigVersion3510 && targetConfigVersion >= ChannelData.ConfigVersion3510)
             {
                 try
                 {

@@ -155,7 +155,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 						// Only values from 11 to 128 are taken; anything else, e.g. 5 or 200,
 						// falls back to MAX_CHANNELS but still returns true, since the parameter
 						// was readable.
-						if (i64 > 10 && i64 <= 128)
+						if (i64 > ModbusConstants.MAX_CHANNELS && i64 <= 128)
 						{
 							maxChannels = (uint)i64;
 						}

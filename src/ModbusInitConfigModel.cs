@@ -232,12 +232,12 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 
          // The text is parsed as an unsigned 16-bit number. Example: "70000" or "-1" throws
          // OverflowException, and "abc" throws FormatException; the value is then left unchanged.
-         if (3 == nColumnIndex)
+         if (COLUMN_VALUE == nColumnIndex)
          {
             _node.usDefaultValue = Convert.ToUInt16(value.ToString());
             bChanged = true;
          }
-         if (5 == nColumnIndex)
+         if (COLUMN_COMMENT == nColumnIndex)
          {
             _node.stComment = value.ToString();
             bChanged = true;

@@ -377,7 +377,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 		private void _btNew_Click(object sender, EventArgs e)
 		{
 			ModbusInitItem item = new ModbusInitItem();
-			item.usFunctionCode = 16;
+			item.usFunctionCode = (ushort)MBFunctionCode.WriteMultipleRegisters;
 
 			ModbusInitChannelModel model = CreateModbusInitChannelModel(item);
 			ModbusInitForm dlg = new ModbusInitForm(model);

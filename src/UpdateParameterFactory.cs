@@ -53,8 +53,8 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 
 			// update channel IO parameters?
             uint newConfigVersion = GetConfigVersion(connector);
-            if (configVersion < 0x03050100u
-	            && newConfigVersion >= 0x03050100u)
+            if (configVersion < ChannelData.ConfigVersion3510
+	            && newConfigVersion >= ChannelData.ConfigVersion3510)
             { 
 				// in this case we need to convert existing IO channels into the new format
 				deviceUpdate.updateChannelIO = true;
@@ -62,8 +62,8 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 
 			// The same connector can cross both version thresholds in one upgrade; then both flags
 			// are set, and the register conversion runs before the bit conversion.
-			if (configVersion < 0x03050300u
-				&& newConfigVersion >= 0x03050300u)
+			if (configVersion < ChannelData.ConfigVersion3530
+				&& newConfigVersion >= ChannelData.ConfigVersion3530)
 			{
 				deviceUpdate.updateChannelIO2 = true;
 			}

@@ -14,7 +14,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.EditorPages
 
 		public bool ShowLoggerEntry(ILoggerEntries loggerEntry)
 		{
-            if (loggerEntry.CmpID == 4121u)
+            if (loggerEntry.CmpID == LoggerComponentIds.CMPID_ModbusTCP)
             {
                 // The top byte of ErrorID is the error class and the next byte must equal the
                 // driver instance. For example, 0x01050000 shows class 1 for instance 5.

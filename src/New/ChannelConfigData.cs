@@ -68,11 +68,11 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.New
                 byte trigger = param.ReadNumber<byte>(ModbusConstants.SUBPARAM_NAME_TRIGGER);
                 // The stored trigger byte is 6 for rising edge and 5 for cyclic. Any other value,
                 // including 0, falls back to the application trigger.
-                if (trigger == 6)
+                if (trigger == (byte)TriggerType.RISING_EDGE)
                 {
                     item.triggerType = TriggerType.RISING_EDGE;
                 }
-                else if (trigger == 5)
+                else if (trigger == (byte)TriggerType.CYCLIC)
                 {
                     item.triggerType = TriggerType.CYCLIC;
                 }

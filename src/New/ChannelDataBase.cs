@@ -86,7 +86,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.New
             foreach (ModbusChannelItem item in legacyData.LoadSlaveChannels(con))
             {
                 // Fix Param IDs
-                uint channelNr = ((item.uiParamID - 9300) / 100) + 1;
+                uint channelNr = ((item.uiParamID - ModbusConstants.PARAM_ID_FIRST_ITEM_ID) / 100) + 1;
 
                 IParameterSet2 paramset = (IParameterSet2)con.HostParameterSet;
 
