@@ -264,9 +264,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                         // compiles.
                         if (GetPLCGuid(masterInfo) == PLC_Guid)
                         {
-                            Int32 MasterType = ModbusConstants.MODBUS_TCP_MASTER_TYPE;
-                            Int32 SlaveType = ModbusConstants.MODBUS_TCP_SLAVE_TYPE;
-                            CheckMasterConfig(masterInfo, MasterType, SlaveType, applicationGuid);
+                            CheckMasterConfig(masterInfo, ModbusConstants.MODBUS_TCP_MASTER_TYPE, ModbusConstants.MODBUS_TCP_SLAVE_TYPE, applicationGuid);
                         }
                     }
 
@@ -277,12 +275,10 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                         IDeviceManagerInfo masterInfo = APEnvironment.DeviceMgr.CreateInfo(primaryProjectHandle, oneMasterGuid);
                         if (GetPLCGuid(masterInfo) == PLC_Guid)
                         {
-                            Int32 MasterType = ModbusConstants.MODBUSMASTER_TYPE;
-                            Int32 SlaveType = ModbusConstants.MODBUSSLAVE_TYPE;
                             // Duplicate slave addresses are checked only for compilers at or above
                             // 3.4.1.0. Older compilers still get the packed and channel checks.
                             Boolean addressCheck = APEnvironment.CompilerVersionMgr.CompilerVersionGreaterEq(3, 4, 1, 0);
-                            CheckSerialMasterConfig(masterInfo, MasterType, SlaveType, addressCheck, applicationGuid);
+                            CheckSerialMasterConfig(masterInfo, ModbusConstants.MODBUSMASTER_TYPE, ModbusConstants.MODBUSSLAVE_TYPE, addressCheck, applicationGuid);
                         }
                     }
                     // Messages are collected in compileErrors first and stored all together after
@@ -403,10 +399,8 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 
                 // The data bits are read from every connector of the parent device, and each one
                 // that does not parse as 7 adds its own warning. Unparsable values are ignored.
-                foreach (var o in parent.Connectors)
+                foreach (IConnector con in parent.Connectors)
                 {
-                    var con = (IConnector)o;
-
                     trans = con.HostParameterSet.GetParameter(ModbusConstants.PARAM_ID_DATABITS)?.Value;
                     if (!string.IsNullOrEmpty(trans))
                     {

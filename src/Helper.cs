@@ -762,8 +762,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 
                 if (itemList != null)
                 {
-                    string data = write.ToString();
-                    itemList.Add(data, -1);
+                    itemList.Add(write.ToString(), -1);
                 }
 
             }

@@ -267,8 +267,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 			{
 				if (project.Id == name)
 				{
-					int projectHandle = project.Handle;
-					return LoadedProjects.Contains(projectHandle);
+					return LoadedProjects.Contains(project.Handle);
 				}
 			}
 			return false;

@@ -150,9 +150,8 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                     if (_node.IsWriteAccess == false)
                         return string.Empty;
 
-                    intString = converter.GetInteger(_node.usWriteOffset,
+                    return converter.GetInteger(_node.usWriteOffset,
                         Core.LanguageModel.TypeClass.UINT);
-                    return intString;
 
                 case COLUMN_WRITE_LENGTH:
                     if (_node.IsWriteAccess == false)

@@ -142,8 +142,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                 {
                     _init = true;
                     var paramaccessor = new ParameterSetAdapter(_conn.HostParameterSet as IParameterSet2);
-                    ExtEnumerationValue<uint>[] plist = paramaccessor.ReadEnumeration<uint>(ModbusConstants.PARAM_ID_BAUDRATE).EnumValues;
-                    this._cbBaudrate.DataSource = plist;
+                    this._cbBaudrate.DataSource = paramaccessor.ReadEnumeration<uint>(ModbusConstants.PARAM_ID_BAUDRATE).EnumValues;
                     this._cbBaudrate.DisplayMember = "VisibleName";
                     this._cbBaudrate.ValueMember = "Value";
                     ModbusMasterDisableControls(_conn);
@@ -152,8 +151,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                 this._cbBaudrate.SelectedValue = this._masterparams.baudrate;
                 // FindString returns -1 when no entry starts with the stored text, which clears
                 // the selection.
-                int iIndex = this._cbParity.FindString(this._masterparams.stParity);
-                this._cbParity.SelectedIndex = iIndex;
+                this._cbParity.SelectedIndex = this._cbParity.FindString(this._masterparams.stParity);
                 this._tbDataBits.Text = Convert.ToString(this._masterparams.usDataBits);
                 this._tbStopBits.Text = Convert.ToString(this._masterparams.usStopBits);
                 // Only values within 1..99 are applied. Otherwise the control keeps its previous

@@ -215,8 +215,6 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 			// implementations keep their own MaxChannels.
 			if (this.channelData is ChannelData)
 			{
-				Stopwatch s = new Stopwatch();
-				s.Start();
 				LibCheck libCheck    = APEnvironment.ConfigController.LibCheck;
 				IDeviceObject devObj = this._conn.GetDeviceObject();
 				IConnector master    = libCheck.GetModbusMasterConnector(this._conn);
@@ -241,8 +239,6 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 						}
 					}
 				}
-				s.Stop();
-				long ts = s.ElapsedMilliseconds;
 			}
 		}
 
@@ -479,8 +475,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 						}
 						ModbusChannelItem item2 = node.ItemData;
 					
-						var channelData = this.channelData;
-						channelData.MoveChannel(item1, item2, con, this.presetFactory);
+						this.channelData.MoveChannel(item1, item2, con, this.presetFactory);
 				
 						// This stores the position the channel moves to. For example, a channel at
 						// row 3 is reselected at row 2.
@@ -536,8 +531,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 						}
 						ModbusChannelItem item2 = node.ItemData;
 					
-						var channelData = this.channelData;
-                        channelData.MoveChannel(item1, item2, con, this.presetFactory);
+                        this.channelData.MoveChannel(item1, item2, con, this.presetFactory);
 						selectList.Add(idx+1);
 					}
 					else

@@ -100,14 +100,12 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 
 		static private bool CheckPackedConfig(IConnector con)
 		{
-			ParameterSetAdapter a = new ParameterSetAdapter(con.HostParameterSet as IParameterSet2);
-			return a.ReadBool(8000L);
+			return new ParameterSetAdapter(con.HostParameterSet as IParameterSet2).ReadBool(8000L);
 		}
 
 		private uint GetConfigVersion(IConnector con)
 		{
-			ParameterSetAdapter a = new ParameterSetAdapter(con.HostParameterSet as IParameterSet2);
-			return a.ReadNumber<uint>(0x70001000L);
+			return new ParameterSetAdapter(con.HostParameterSet as IParameterSet2).ReadNumber<uint>(0x70001000L);
 		}
 
 		private void OnDeviceUpdated(object sender, DeviceEventArgs e)
@@ -191,8 +189,6 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 			foreach (ModbusChannelItem item in loaded)
 			{
 				bool isBitMapped = ChannelDataBase.IsBitMapping(item.usFunctionCode);
-				ParamIDInfo info = new ParamIDInfo(item.uiParamID);
-				int ch = info.ChannelNumber;
 
 				if (item.IsReadAccess && !isBitMapped)
 				{
@@ -240,8 +236,6 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 			foreach (ModbusChannelItem item in loaded)
 			{
 				bool isBitMapped = ChannelDataBase.IsBitMapping(item.usFunctionCode);
-				ParamIDInfo info = new ParamIDInfo(item.uiParamID);
-				int ch = info.ChannelNumber;
 
 				if (item.IsReadAccess && !isBitMapped)
 				{
@@ -274,8 +268,6 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 			foreach (ModbusChannelItem item in loaded)
 			{
 				bool isBitMapped = ChannelDataBase.IsBitMapping(item.usFunctionCode);
-				ParamIDInfo info = new ParamIDInfo(item.uiParamID);
-				int ch = info.ChannelNumber;
 
 				// Only bit-mapped items are handled here; register items were already converted by
 				// UpdateChannelIO.

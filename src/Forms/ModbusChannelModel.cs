@@ -502,9 +502,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Forms
 
 			foreach (Preset p in list) {
 				string description = this.presetFactory.CreateDescription(p);
-				PresetItem newItem = new PresetItem(p.Offset, description);
-
-				presetItemsList.Add(newItem);
+				presetItemsList.Add(new PresetItem(p.Offset, description));
 			}
 			
 			return presetItemsList;
@@ -694,10 +692,9 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Forms
 						}
 						break;
 					default:
-						message = String.Empty;
 						// Unknown columns return early and leave errorProperties and IsValid
 						// unchanged.
-						return message;
+						return String.Empty;
 				}
 
 				// An empty length counts as an error of its property too, so checking another

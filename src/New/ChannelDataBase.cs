@@ -103,8 +103,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.New
                     {
                         if ((id % 100) == 1)
                         {
-                            uint newID = ParamIDInfo.CreateTriggerID(channelNr);
-                            p.SetParameterId((long)newID);
+                            p.SetParameterId(ParamIDInfo.CreateTriggerID(channelNr));
                         }
                         else if ((id % 100) > 1)
                         {
@@ -135,8 +134,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.New
             }
 
             // Init values are moved only after all channels have their new IDs.
-            List<ModbusInitItem> initList = legacyData.LoadSlaveInitValues(con);
-            data.SaveSlaveInitValues(con, initList);
+            data.SaveSlaveInitValues(con, legacyData.LoadSlaveInitValues(con));
 
             if (!presetFactory.LegacyPresetDefinition)
             {

@@ -38,7 +38,6 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.New
         {
             IParameter param;
             List<ModbusChannelItem> slavechannels = new List<ModbusChannelItem>();
-            string strTip = string.Empty;
 
             if (conn == null)
                 return null;
@@ -238,7 +237,6 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.New
         /// </summary>
         private void SaveSingleChannel(IParameterSet2 paramset, ModbusChannelItem item, PresetFactory presetFactory, bool bUseExtendedFunctionSet)
         {
-            string strTip = string.Empty;
             long paramid;
 
             if (paramset == null)
@@ -268,7 +266,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.New
             {
                 // AddParameter fails if the ID is taken, so the slot must be emptied first, as
                 // UpdateSlaveChannel does.
-                IParameter5 param_conf = CreateConfigParameter(paramset, item, paramid, bUseExtendedFunctionSet);
+                CreateConfigParameter(paramset, item, paramid, bUseExtendedFunctionSet);
                 paramid += 1;
                 // Marked UNCHANGED before the following steps, so a later save skips this item.
                 item.editstyle = EditStyle.UNCHANGED;
@@ -346,7 +344,6 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.New
         private void UpdateTriggerVariable(IParameterSet2 paramset, ModbusChannelItem item)
         {
             IStringTable stringTable = paramset.StringTable;
-            long slavecount = (item.uiParamID - 9300u)/100;
             IStringRef nameRef = stringTable.CreateStringRef("", "", item.stName);
             IParameter5 param;
             bool bBitAccess = IsBitMapping(item.usFunctionCode);
@@ -392,10 +389,8 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.New
         /// </summary>
         private void UpdateRegisterIOParameters(IParameterSet2 paramset, ModbusChannelItem item, PresetFactory presetFactory)
         {
-            IParameter5 paramIO;
             IStringTable stringTable = paramset.StringTable;                     
             IStringRef nameRef = stringTable.CreateStringRef("", "", item.stName);
-            long slavecount = (item.uiParamID - 9300u)/100;            
             long regiId = item.uiParamID + 2;            
 
             if (item.IsReadAccess)
@@ -406,7 +401,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.New
                     string strIODesc = presetFactory.CreateIODescription(item.usFunctionCode, iRegNum, AccessType.READ);
                     IStringRef iodescRef = stringTable.CreateStringRef("", "", strIODesc);
                     // Read registers are Input channels and write registers Output channels.
-                    paramIO = (IParameter5)paramset.AddParameter(regiId, nameRef, iodescRef, AccessRight.ReadWrite, AccessRight.ReadWrite, ChannelType.Input, ModbusConstants.PARAM_TYPE_LOCAL_REGISTERBITS, null); 
+                    paramset.AddParameter(regiId, nameRef, iodescRef, AccessRight.ReadWrite, AccessRight.ReadWrite, ChannelType.Input, ModbusConstants.PARAM_TYPE_LOCAL_REGISTERBITS, null); 
                     regiId++;
                 }
             }
@@ -417,7 +412,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.New
                     int iRegNum = item.usWriteOffset + i;
                     string strIODesc = presetFactory.CreateIODescription(item.usFunctionCode, iRegNum, AccessType.WRITE);
                     IStringRef iodescRef = stringTable.CreateStringRef("", "", strIODesc);
-                    paramIO = (IParameter5)paramset.AddParameter(regiId, nameRef, iodescRef, AccessRight.ReadWrite, AccessRight.ReadWrite, ChannelType.Output, ModbusConstants.PARAM_TYPE_LOCAL_REGISTERBITS, null);
+                    paramset.AddParameter(regiId, nameRef, iodescRef, AccessRight.ReadWrite, AccessRight.ReadWrite, ChannelType.Output, ModbusConstants.PARAM_TYPE_LOCAL_REGISTERBITS, null);
                     regiId++;
                 }
             }
@@ -540,8 +535,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.New
 
             if (paramset != null)
             {
-                ModbusHelper modbusHelper = new ModbusHelper(true);
-                bool bUseExtendedFunctionSet = modbusHelper.LoadSlaveFunctionCodes(conn);                
+                bool bUseExtendedFunctionSet = new ModbusHelper(true).LoadSlaveFunctionCodes(conn);                
                 SaveSingleChannel(paramset, item, presetFactory, bUseExtendedFunctionSet);
             }
         }        
