@@ -126,13 +126,13 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 
                 if (paramInfo.ChannelNumber >= 1 && paramInfo.ChannelNumber <= 10)
                 {
-                    ModbusChannelItem c = Array.Find<ModbusChannelItem>(slaveChannels, (slaveChannel) =>
+                    ModbusChannelItem channel = Array.Find<ModbusChannelItem>(slaveChannels, (slaveChannel) =>
                     {
                         var cpInfo = new ParamIDInfo(slaveChannel.uiParamID);
                         return cpInfo.ChannelNumber == paramInfo.ChannelNumber;
                     });
 
-                    if (c == null || !ParamIDInfo.CheckParameterUsed((uint)param.Id, c))
+                    if (channel == null || !ParamIDInfo.CheckParameterUsed((uint)param.Id, channel))
                         toDelete.Add(param.Id);
                 }
             }
@@ -219,8 +219,8 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
             if ((uiConfigVersion == ConfigVersion3510 && !newIsBitMapping) || uiConfigVersion >= ConfigVersion3530)
             {
                 // Separate Input and Output Parameter since 3.5.1.0 btw. V1130
-                uint oldReadID;
-                uint newReadID;
+                uint oldID;
+                uint newID;
                 if (oldIsBitMapping && uiConfigVersion == ConfigVersion3510)
                 {
                     if (item.IsReadAccess)
@@ -246,17 +246,17 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                         }
                     }
                 }
-                oldReadID = ParamIDInfo.CreateReadID(item.usFunctionCode, nr, item.usReadOffset);
-                newReadID = ParamIDInfo.CreateReadID(newItem.usFunctionCode, nr, newItem.usReadOffset);
+                oldID = ParamIDInfo.CreateReadID(item.usFunctionCode, nr, item.usReadOffset);
+                newID = ParamIDInfo.CreateReadID(newItem.usFunctionCode, nr, newItem.usReadOffset);
                 // The old read parameter is only removed when read access is dropped; when read
                 // access is kept it is reused, rebuilt or renamed below.
                 if (item.IsReadAccess && !newItem.IsReadAccess)
                 {
-                    paramset.RemoveParameter(oldReadID);
+                    paramset.RemoveParameter(oldID);
                 }
                 else if (newItem.IsReadAccess)
                 {
-                    IParameter2 inputParam = paramset.GetParameter(oldReadID) as IParameter2;
+                    IParameter2 inputParam = paramset.GetParameter(oldID) as IParameter2;
                     // A missing read parameter or newly granted read access means there is nothing
                     // to keep, so a new one is created.
                     if (!item.IsReadAccess || inputParam == null)
@@ -265,7 +265,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                     }
                     else if (oldIsBitMapping != newIsBitMapping)
                     {
-                        paramset.RemoveParameter(oldReadID);
+                        paramset.RemoveParameter(oldID);
                         inputParam = CreateInputParameter(con, newItem, presetFactory);
                     }
                     else if (item.usReadLength != newItem.usReadLength)
@@ -274,15 +274,15 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                         // captured first and reapplied to the rebuilt parameter; 8 bits per byte
                         // element for bit mapping, 16 per word otherwise.
                         RegisterIOMapping mapping = GetRegisterMapping(inputParam, newIsBitMapping ? 8 : 16);
-                        paramset.RemoveParameter(oldReadID);
+                        paramset.RemoveParameter(oldID);
                         inputParam = CreateInputParameter(con, newItem, presetFactory);
                         ApplyMapping(inputParam, mapping);
                     }
-                    else if (oldReadID != newReadID) // existing parameter with changed id
+                    else if (oldID != newID) // existing parameter with changed id
                     {
                         // Only the offset or channel changed, so the parameter keeps its mapping
                         // and only its id and descriptions follow the new address.
-                        inputParam.SetParameterId(newReadID); // change ids from read and write params
+                        inputParam.SetParameterId(newID); // change ids from read and write params
                         CreateInputDescriptions(inputParam, newItem, presetFactory, paramset.StringTable);
                     }
                     // The name is pushed down to every sub element as well as the parameter
@@ -290,57 +290,56 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                     if (inputParam.VisibleName != newItem.stName)
                     {
                         IStringRef name = paramset.StringTable.CreateStringRef("", "", newItem.stName);
-                        foreach (IDataElement int32Param in inputParam.SubElements)
+                        foreach (IDataElement subElement in inputParam.SubElements)
                         {
-                            if (int32Param.VisibleName != newItem.stName)
-                                (int32Param as IDataElement4).SetName(name);
+                            if (subElement.VisibleName != newItem.stName)
+                                (subElement as IDataElement4).SetName(name);
                         }
                         (inputParam as IParameter3).SetName(name);
                     }
                 }
 
-                // The variable is reused for the write ids; from here on it holds write ids, not
-                // read ids.
-                oldReadID = ParamIDInfo.CreateWriteID(item.usFunctionCode, nr, item.usWriteOffset);
-                newReadID = ParamIDInfo.CreateWriteID(newItem.usFunctionCode, nr, newItem.usWriteOffset);
+                // From here on the ids are those of the write parameters.
+                oldID = ParamIDInfo.CreateWriteID(item.usFunctionCode, nr, item.usWriteOffset);
+                newID = ParamIDInfo.CreateWriteID(newItem.usFunctionCode, nr, newItem.usWriteOffset);
                 if (item.IsWriteAccess && !newItem.IsWriteAccess)
                 {
-                    paramset.RemoveParameter(oldReadID);
+                    paramset.RemoveParameter(oldID);
                     // Returning here ends the method once the write parameter is removed; nothing
                     // else follows in this branch.
                     return;
                 }
                 else if (newItem.IsWriteAccess)
                 {
-                    IParameter2 outputParam = paramset.GetParameter(oldReadID) as IParameter2;
+                    IParameter2 outputParam = paramset.GetParameter(oldID) as IParameter2;
                     if (!item.IsWriteAccess || outputParam == null)
                     {
                         outputParam = CreateOutputParameter(con, newItem, presetFactory);
                     }
                     else if (oldIsBitMapping != newIsBitMapping)
                     {
-                        paramset.RemoveParameter(oldReadID);
+                        paramset.RemoveParameter(oldID);
                         outputParam = CreateOutputParameter(con, newItem, presetFactory);
                     }
                     else if (item.usWriteLength != newItem.usWriteLength)
                     {
                         RegisterIOMapping mapping = GetRegisterMapping(outputParam, newIsBitMapping ? 8 : 16);
-                        paramset.RemoveParameter(oldReadID);
+                        paramset.RemoveParameter(oldID);
                         outputParam = CreateOutputParameter(con, newItem, presetFactory);
                         ApplyMapping(outputParam, mapping);
                     }
-                    else if (oldReadID != newReadID) // existing parameter with changed id
+                    else if (oldID != newID) // existing parameter with changed id
                     {
-                        outputParam.SetParameterId(newReadID); // change ids from read and write params
+                        outputParam.SetParameterId(newID); // change ids from read and write params
                         CreateOutputDescriptions(outputParam, newItem, presetFactory, paramset.StringTable);
                     }
                     if (outputParam.VisibleName != newItem.stName)
                     {
                         IStringRef name = paramset.StringTable.CreateStringRef("", "", newItem.stName);
-                        foreach (IDataElement int32Param in outputParam.SubElements)
+                        foreach (IDataElement subElement in outputParam.SubElements)
                         {
-                            if (int32Param.VisibleName != newItem.stName)
-                                (int32Param as IDataElement4).SetName(name);
+                            if (subElement.VisibleName != newItem.stName)
+                                (subElement as IDataElement4).SetName(name);
                         }
                         (outputParam as IParameter3).SetName(name);
                     }
@@ -498,21 +497,21 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
             uint channelNr = idInfo.ChannelNumber;
             if (item.IsReadAccess)
             {
-                var name = stringTable.CreateStringRef("", "", FunctionCodeItem.GetFunctionCodeText((MBFunctionCode)item.usFunctionCode));
+                var description = stringTable.CreateStringRef("", "", FunctionCodeItem.GetFunctionCodeText((MBFunctionCode)item.usFunctionCode));
                 // Create Parameter
                 IParameter2 param = null;
                 long id = idInfo.CreateReadID(item.usFunctionCode, item.usReadOffset);
-                var value = "";
+                var typeName = "";
                 if (isBitMapping)
                 {
                     // Bits are packed into bytes, rounding up: 10 bits give 2 bytes, so
                     // ARRAY[0..1] OF BYTE.
                     int bytes = (item.usReadLength + 7) / 8;
-                    value = String.Format("std:ARRAY[0..{0}] OF BYTE", bytes - 1);
+                    typeName = String.Format("std:ARRAY[0..{0}] OF BYTE", bytes - 1);
                 }
                 else
-                    value = String.Format("std:ARRAY[0..{0}] OF WORD", item.usReadLength - 1);
-                param = (IParameter2)paramset.AddParameter(id, stName, name, AccessRight.User, AccessRight.User, ChannelType.READ, value, null);
+                    typeName = String.Format("std:ARRAY[0..{0}] OF WORD", item.usReadLength - 1);
+                param = (IParameter2)paramset.AddParameter(id, stName, description, AccessRight.User, AccessRight.User, ChannelType.READ, typeName, null);
                 CreateInputDescriptions(param, item, presetFactory, stringTable);
                 return param;
             }
@@ -541,17 +540,17 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                 // The read parameters of both channels are swapped first, then the write
                 // parameters and the trigger variables; each id is rebuilt from the channel's own
                 // function code and offset with the other channel's number.
-                ChangeParmeterID(con, changeParam, changeParam2, paramAfterChange, paramAfterChange2);
+                ChangeParameterID(con, changeParam, changeParam2, paramAfterChange, paramAfterChange2);
                 changeParam = ParamIDInfo.CreateWriteID(item.usFunctionCode, nr1, item.usWriteOffset);
                 paramAfterChange = ParamIDInfo.CreateWriteID(item.usFunctionCode, nr2, item.usWriteOffset);
                 changeParam2 = ParamIDInfo.CreateWriteID(item2.usFunctionCode, nr2, item2.usWriteOffset);
                 paramAfterChange2 = ParamIDInfo.CreateWriteID(item2.usFunctionCode, nr1, item2.usWriteOffset);
-                ChangeParmeterID(con, changeParam, changeParam2, paramAfterChange, paramAfterChange2);
-                ChangeParmeterID(con, ParamIDInfo.CreateTriggerID(nr1), ParamIDInfo.CreateTriggerID(nr2), ParamIDInfo.CreateTriggerID(nr2), ParamIDInfo.CreateTriggerID(nr1));
+                ChangeParameterID(con, changeParam, changeParam2, paramAfterChange, paramAfterChange2);
+                ChangeParameterID(con, ParamIDInfo.CreateTriggerID(nr1), ParamIDInfo.CreateTriggerID(nr2), ParamIDInfo.CreateTriggerID(nr2), ParamIDInfo.CreateTriggerID(nr1));
             }
         }
 
-        static private void ChangeParmeterID(IConnector con, uint ID1, uint ID2, uint ID1AfterChange, uint ID2AfterChange)
+        static private void ChangeParameterID(IConnector con, uint ID1, uint ID2, uint ID1AfterChange, uint ID2AfterChange)
         {
             if (ID1 != ID2)
             {
@@ -659,20 +658,20 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
             uint channelNr = idInfo.ChannelNumber;
             if (item.IsWriteAccess)
             {
-                var name = stringTable.CreateStringRef("", "", FunctionCodeItem.GetFunctionCodeText((MBFunctionCode)item.usFunctionCode));
+                var description = stringTable.CreateStringRef("", "", FunctionCodeItem.GetFunctionCodeText((MBFunctionCode)item.usFunctionCode));
                 // Create Parameter
                 IParameter2 param = null;
                 long id = idInfo.CreateWriteID(item.usFunctionCode, item.usWriteOffset);
-                var value = "";
+                var typeName = "";
                 if (isBitMapping)
                 {
                     // Same packing as for input: 10 bits give 2 bytes.
                     int bytes = (item.usWriteLength + 7) / 8;
-                    value = String.Format("std:ARRAY[0..{0}] OF BYTE", bytes - 1);
+                    typeName = String.Format("std:ARRAY[0..{0}] OF BYTE", bytes - 1);
                 }
                 else
-                    value = String.Format("std:ARRAY[0..{0}] OF WORD", item.usWriteLength - 1);
-                param = (IParameter2)paramset.AddParameter(id, stName, name, AccessRight.User, AccessRight.User, ChannelType.WRITE, value, null);
+                    typeName = String.Format("std:ARRAY[0..{0}] OF WORD", item.usWriteLength - 1);
+                param = (IParameter2)paramset.AddParameter(id, stName, description, AccessRight.User, AccessRight.User, ChannelType.WRITE, typeName, null);
                 CreateOutputDescriptions(param, item, presetFactory, stringTable);
                 return param;
             }
@@ -763,10 +762,10 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
             if (item.triggerType == TriggerType.RISING_EDGE)
             {
                 string triggerVariableName = strings.TriggerVariable;
-                var type = stringTable.CreateStringRef("", "", triggerVariableName);
+                var description = stringTable.CreateStringRef("", "", triggerVariableName);
                 if (!paramset.Contains(triggerId))
                 {
-                    paramset.AddParameter(triggerId, stName, type, AccessRight.User, AccessRight.User, ChannelType.WRITE, ModbusConstants.PARAM_TYPE_BIT, null);
+                    paramset.AddParameter(triggerId, stName, description, AccessRight.User, AccessRight.User, ChannelType.WRITE, ModbusConstants.PARAM_TYPE_BIT, null);
                 }
                 else
                 {
@@ -777,7 +776,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                     if (triggerVariable.BaseType == "BOOL")
                     {
                         paramset.RemoveParameter(triggerId);
-                        var newTriggerVariable = paramset.AddParameter(triggerId, stName, type, AccessRight.User, AccessRight.User, ChannelType.WRITE, ModbusConstants.PARAM_TYPE_BIT, null);
+                        var newTriggerVariable = paramset.AddParameter(triggerId, stName, description, AccessRight.User, AccessRight.User, ChannelType.WRITE, ModbusConstants.PARAM_TYPE_BIT, null);
                         if (triggerVariable.IoMapping.VariableMappings.Count > 0) // copy mapping
                         {
                             IVariableMapping mapping = triggerVariable.IoMapping.VariableMappings[0];
@@ -785,7 +784,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                         }
                     }
                     else if (triggerVariable.Description != triggerVariableName)
-                        triggerVariable.SetDescription(type);
+                        triggerVariable.SetDescription(description);
                 }
             }
             else if (paramset.Contains(triggerId))  // RisingEdge changed, remove Parameter

@@ -186,9 +186,9 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
             // The stub's type is checked first, so non-device objects are never loaded.
             if (typeof(IDeviceObject).IsAssignableFrom(metaObj.ObjectType))
             {
-                IMetaObject objectToModify = APEnvironment.ObjectMgr.GetObjectToRead(e.ProjectHandle, e.ObjectGuid);
-                if (objectToModify != null && typeof(IDeviceObject).IsAssignableFrom(objectToModify.Object.GetType()))
-                    return objectToModify.Object as IDeviceObject;
+                IMetaObject objectToRead = APEnvironment.ObjectMgr.GetObjectToRead(e.ProjectHandle, e.ObjectGuid);
+                if (objectToRead != null && typeof(IDeviceObject).IsAssignableFrom(objectToRead.Object.GetType()))
+                    return objectToRead.Object as IDeviceObject;
             }
             return null;
         }
@@ -379,8 +379,8 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 
         private void CheckComDataBits(IConnector mastercon)
         {
-            IDataElement dataBits = mastercon.HostParameterSet.GetParameter(ModbusConstants.PARAM_ID_TRANSMISSION);
-            string trans = ModbusHelper.StripHighCommas(dataBits?.Value);
+            IDataElement transmissionParam = mastercon.HostParameterSet.GetParameter(ModbusConstants.PARAM_ID_TRANSMISSION);
+            string trans = ModbusHelper.StripHighCommas(transmissionParam?.Value);
             if (string.IsNullOrEmpty(trans))
                 return;
             IMetaObject corresMeta = mastercon?.GetDeviceObject()?.MetaObject;
@@ -404,9 +404,9 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                     trans = con.HostParameterSet.GetParameter(ModbusConstants.PARAM_ID_DATABITS)?.Value;
                     if (!string.IsNullOrEmpty(trans))
                     {
-                        if (ushort.TryParse(trans, out ushort dataBitsNF))
+                        if (ushort.TryParse(trans, out ushort dataBits))
                         {
-                            if (dataBitsNF != 7)
+                            if (dataBits != 7)
                             {
                                 String text = strings.WarningModbusASCII;
                                 compileErrors.Add(new ModbusMessage(corresMeta.ObjectGuid, text, Severity.Warning, corresMeta.ParentObjectGuid));
@@ -681,8 +681,8 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                                 // Its slave block type is derived from its own connector.
                                 if (parent != null && tcpMasterBuffer.DeviceGuids.Contains(parent.ObjectGuid))
                                 {
-                                    IDeviceManagerInfo master = APEnvironment.DeviceMgr.CreateInfo(projectHandle, change.AffectedNode.ObjectGuid);
-                                    foreach (IConnector con in master.FindConnectors(ModbusConstants.MODBUS_TCP_SLAVE_TYPE, ConnectorRole.Slave))
+                                    IDeviceManagerInfo slaveDevice = APEnvironment.DeviceMgr.CreateInfo(projectHandle, change.AffectedNode.ObjectGuid);
+                                    foreach (IConnector con in slaveDevice.FindConnectors(ModbusConstants.MODBUS_TCP_SLAVE_TYPE, ConnectorRole.Slave))
                                     {
                                         ParameterSetAdapter pa = new ParameterSetAdapter(con.HostParameterSet as IParameterSet2);
                                         // The write-access parameter decides between the read-only
@@ -698,7 +698,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                                         // supply the block, so it is skipped.
                                         if (driverLib == null)
                                             continue;
-                                        String deviceName = master.Object.MetaObject.Name;
+                                        String deviceName = slaveDevice.Object.MetaObject.Name;
 
                                         if (writeAccess)
                                         {
@@ -729,7 +729,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                                                 undoMgr.BeginCompoundAction("Modbus Update");
                                                 transActionStarted = true;
                                             }
-                                            UpdateFB(projectHandle, master.ObjectGuid, driverLib, fbInstance, deviceName);
+                                            UpdateFB(projectHandle, slaveDevice.ObjectGuid, driverLib, fbInstance, deviceName);
                                         }
                                     }
                                 }
@@ -748,8 +748,8 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                                 IPSNode grandParent = parent.ParentNode;
                                 if (grandParent != null && tcpMasterBuffer.DeviceGuids.Contains(grandParent.ObjectGuid))
                                 {
-                                    IDeviceManagerInfo slave = APEnvironment.DeviceMgr.CreateInfo(projectHandle, grandParent.ObjectGuid);
-                                    foreach (IConnector con in slave.FindConnectors(ModbusConstants.MODBUS_TCP_MASTER_TYPE, ConnectorRole.Master))
+                                    IDeviceManagerInfo masterDevice = APEnvironment.DeviceMgr.CreateInfo(projectHandle, grandParent.ObjectGuid);
+                                    foreach (IConnector con in masterDevice.FindConnectors(ModbusConstants.MODBUS_TCP_MASTER_TYPE, ConnectorRole.Master))
                                     {
                                         ParameterSetAdapter pa = new ParameterSetAdapter(con.HostParameterSet as IParameterSet2);
                                         StructParameter mappingFBParam = pa.ReadStruct(9010L);
@@ -787,8 +787,8 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                                 // their slaves hang straight below the master device.
                                 if (serialMasterBuffer.DeviceGuids.Contains(parent.ObjectGuid))
                                 {
-                                    IDeviceManagerInfo slave = APEnvironment.DeviceMgr.CreateInfo(projectHandle, parent.ObjectGuid);
-                                    foreach (IConnector con in slave.FindConnectors(ModbusConstants.MODBUSMASTER_TYPE, ConnectorRole.Master))
+                                    IDeviceManagerInfo masterDevice = APEnvironment.DeviceMgr.CreateInfo(projectHandle, parent.ObjectGuid);
+                                    foreach (IConnector con in masterDevice.FindConnectors(ModbusConstants.MODBUSMASTER_TYPE, ConnectorRole.Master))
                                     {
                                         ParameterSetAdapter pa = new ParameterSetAdapter(con.HostParameterSet as IParameterSet2);
                                         StructParameter mappingFBParam = pa.ReadStruct(9010L);
@@ -867,9 +867,9 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
             }
         }
 
-        private static IRequiredLib4 GetDriverLib(IConnector masterCon)
+        private static IRequiredLib4 GetDriverLib(IConnector con)
         {
-            IDriverInfo8 driverInfo = ((IConnector2)masterCon).DriverInfo as IDriverInfo8;
+            IDriverInfo8 driverInfo = ((IConnector2)con).DriverInfo as IDriverInfo8;
             if (driverInfo != null)
             {
                 IRequiredLibsList libs = driverInfo.RequiredLibs;

@@ -511,11 +511,11 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                 {
                     try
                     {
-                        IDeviceObject dp = (IDeviceObject)parent.Object;
-                        if (dp != null & bGetPort)
+                        IDeviceObject parentDevice = (IDeviceObject)parent.Object;
+                        if (parentDevice != null & bGetPort)
                         {
-                            if (dp.DeviceIdentification.Type == iModbusType)
-                                return dp;
+                            if (parentDevice.DeviceIdentification.Type == iModbusType)
+                                return parentDevice;
                         }
                     }
                     catch { }

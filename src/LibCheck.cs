@@ -149,15 +149,15 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 				ILiteralValue literalValue = maxChannelsExpression.Literal(null);
 				if (literalValue != null)
 				{
-					long i64;
-					if (literalValue.GetSignedLong(out i64))
+					long maxChannelsValue;
+					if (literalValue.GetSignedLong(out maxChannelsValue))
 					{
 						// Only values from 11 to 128 are taken; anything else, e.g. 5 or 200,
 						// falls back to MAX_CHANNELS but still returns true, since the parameter
 						// was readable.
-						if (i64 > ModbusConstants.MAX_CHANNELS && i64 <= 128)
+						if (maxChannelsValue > ModbusConstants.MAX_CHANNELS && maxChannelsValue <= 128)
 						{
-							maxChannels = (uint)i64;
+							maxChannels = (uint)maxChannelsValue;
 						}
 						else
 						{

@@ -116,33 +116,33 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
             }
             // Both handlers capture these locals. TextChanged parses, and Leave commits the last
             // successful parse.
-            ushort readPreset = 0;
-            bool readPresetValid = false;
-            this._cbReadOffset.TextChanged += delegate(object Sender, EventArgs s)
+            ushort parsedReadOffset = 0;
+            bool readOffsetValid = false;
+            this._cbReadOffset.TextChanged += delegate(object sender, EventArgs args)
             {
                 this.configModel.ReadOffsetText = this._cbReadOffset.Text;
                 string errorMessage = string.Empty;
                 // Accepts the full ushort range, 0 to 65535, or an entry of the read presets. The
-                // parsed value lands in readPreset.
-                readPresetValid = FormatHelper.CheckOffsetString(this.configModel.ReadOffsetText,
-                    out readPreset, out errorMessage, 0, 65535,
+                // parsed value lands in parsedReadOffset.
+                readOffsetValid = FormatHelper.CheckOffsetString(this.configModel.ReadOffsetText,
+                    out parsedReadOffset, out errorMessage, 0, 65535,
                     this.configModel.ReadPresets);
                 this.errorProvider.SetError(this._cbReadOffset, errorMessage);
                 // OK is also driven by the IsValid binding and by ConfigModel_PropertyChanged.
                 // Whichever sets it last decides its state, so the write offset and the model
                 // count here too.
-                this.ButtonOk.Enabled = readPresetValid && this.errorProvider.GetError(this._cbWriteOffset).Length == 0 && this.configModel.IsValid;
+                this.ButtonOk.Enabled = readOffsetValid && this.errorProvider.GetError(this._cbWriteOffset).Length == 0 && this.configModel.IsValid;
             };
 
             // Enter accepts the dialog without leaving the combo box, so OK commits as well.
-            EventHandler commitReadOffset = delegate(object Sender, EventArgs s)
+            EventHandler commitReadOffset = delegate(object sender, EventArgs args)
             {
-                if (readPresetValid)
+                if (readOffsetValid)
                 {
                     // The numeric offset changes only on leaving the combo or on OK with valid
                     // text. Invalid text leaves ReadOffset unchanged while ReadOffsetText keeps the
                     // raw input.
-                    this.configModel.ReadOffset = readPreset;
+                    this.configModel.ReadOffset = parsedReadOffset;
                 }
             };
             this._cbReadOffset.Leave += commitReadOffset;
@@ -153,27 +153,27 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
             {
                 this._cbWriteOffset.Text = this.configModel.WriteOffsetText;
             }
-            ushort writePreset = 0;
-            bool writePresetValid = false;            
-            this._cbWriteOffset.TextChanged += delegate(object Sender, EventArgs s)
+            ushort parsedWriteOffset = 0;
+            bool writeOffsetValid = false;            
+            this._cbWriteOffset.TextChanged += delegate(object sender, EventArgs args)
             {
                 this.configModel.WriteOffsetText = this._cbWriteOffset.Text;
                 string errorMessage = string.Empty;
                 // The control text is checked here, which is the same string just stored in
                 // WriteOffsetText.
-                writePresetValid = FormatHelper.CheckOffsetString(this._cbWriteOffset.Text,
-                    out writePreset, out errorMessage, 0, 65535,
+                writeOffsetValid = FormatHelper.CheckOffsetString(this._cbWriteOffset.Text,
+                    out parsedWriteOffset, out errorMessage, 0, 65535,
                     this.configModel.WritePresets);
                 this.errorProvider.SetError(this._cbWriteOffset, errorMessage);
-                this.ButtonOk.Enabled = writePresetValid && this.errorProvider.GetError(this._cbReadOffset).Length == 0 && this.configModel.IsValid;
+                this.ButtonOk.Enabled = writeOffsetValid && this.errorProvider.GetError(this._cbReadOffset).Length == 0 && this.configModel.IsValid;
             };
 
-            EventHandler commitWriteOffset = delegate(object Sender, EventArgs s)
+            EventHandler commitWriteOffset = delegate(object sender, EventArgs args)
             {
-                if (writePresetValid)
+                if (writeOffsetValid)
                 {
                     // As for read: WriteOffset is committed only when the last text parsed.
-                    this.configModel.WriteOffset = writePreset;
+                    this.configModel.WriteOffset = parsedWriteOffset;
                 }
             };
             this._cbWriteOffset.Leave += commitWriteOffset;

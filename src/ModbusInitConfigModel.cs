@@ -145,7 +145,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
    /// </summary>
    class ModbusInitNode : ITreeTableNode
    {
-      private readonly ModbusInitItem _node;
+      private readonly ModbusInitItem _item;
       private readonly ModbusInitConfigModel _model;
 
       private const int COLUMN_LINE = 0;
@@ -157,7 +157,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 
       public ModbusInitNode(ModbusInitItem item, ModbusInitConfigModel model)
       {
-         this._node = item;
+         this._item = item;
          this._model = model;
       }
       #region ITreeTableNode Members
@@ -166,7 +166,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
       {
          get
          {
-            return _node;
+            return _item;
          }
       }
 
@@ -196,17 +196,17 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
          switch (nColumnIndex)
          {
             case COLUMN_LINE:
-               return _node.uiLine.ToString();
+               return _item.uiLine.ToString();
             case COLUMN_ACCESS:
-               return ModbusHelper.ConvertFunctionCodeToString(_node.usFunctionCode);
+               return ModbusHelper.ConvertFunctionCodeToString(_item.usFunctionCode);
             case COLUMN_NAME:
-               return _node.stName;
+               return _item.stName;
             case COLUMN_VALUE:
-               return _node.usDefaultValue;
+               return _item.usDefaultValue;
             case COLUMN_LENGTH:
-               return _node.usLength;
+               return _item.usLength;
             case COLUMN_COMMENT:
-               return _node.stComment;
+               return _item.stComment;
             default:
                throw new ArgumentOutOfRangeException("nColumnIndex");
          }
@@ -234,12 +234,12 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
          // OverflowException, and "abc" throws FormatException; the value is then left unchanged.
          if (COLUMN_VALUE == nColumnIndex)
          {
-            _node.usDefaultValue = Convert.ToUInt16(value.ToString());
+            _item.usDefaultValue = Convert.ToUInt16(value.ToString());
             bChanged = true;
          }
          if (COLUMN_COMMENT == nColumnIndex)
          {
-            _node.stComment = value.ToString();
+            _item.stComment = value.ToString();
             bChanged = true;
          }
          if (bChanged)

@@ -234,10 +234,10 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
         {
             get
             {
-                var chaneleditor = this._conneditorframe as IHasOnlineMode;
-                return chaneleditor == null
+                var onlineModeFrame = this._conneditorframe as IHasOnlineMode;
+                return onlineModeFrame == null
                     ? default(OnlineState)
-                    : chaneleditor.OnlineState;
+                    : onlineModeFrame.OnlineState;
             }
         }
 

@@ -13,10 +13,10 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
     internal class ModbusNode : ITreeTableNode
     {
         #region Node Members
-        readonly ModbusChannelItem _node;
+        readonly ModbusChannelItem _item;
         public ModbusChannelItem ItemData
         {
-            get { return _node; }
+            get { return _item; }
         }
         private readonly ArrayList _children = new ArrayList();
         #endregion
@@ -31,7 +31,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
             if (null != parent)
                 parent._children.Add(this);
 
-            _node = item;
+            _item = item;
             _model = model;
             _parent = parent;
         }
@@ -88,25 +88,25 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                         ? this.Parent.GetIndex(this)
                         : _model.Sentinel.GetIndex(this);
                 case COLUMN_NAME:
-                    if (_node.stName == null)
+                    if (_item.stName == null)
                         return string.Empty;
-                    return _node.stName;
+                    return _item.stName;
                 case COLUMN_ACCESSTYPE:
-                    intString = ModbusHelper.ConvertFunctionCodeToString(_node.usFunctionCode);
+                    intString = ModbusHelper.ConvertFunctionCodeToString(_item.usFunctionCode);
                     if (intString == null)
                         return string.Empty;
                     else
                         return intString;
 
                 case COLUMN_TRIGGER:
-                    switch (_node.triggerType)
+                    switch (_item.triggerType)
                     {
                         case TriggerType.APPLICATION:
                             return strings.TriggerTypeApplication;
                         case TriggerType.CYCLIC:
                             // The cycle time follows the cyclic label. For example, uiCycleTime
                             // 100 appends ", t#100ms".
-                            return strings.TriggerTypeCyclic + string.Format(", t#{0}ms", _node.uiCycleTime);
+                            return strings.TriggerTypeCyclic + string.Format(", t#{0}ms", _item.uiCycleTime);
                         case TriggerType.RISING_EDGE:
                             return strings.TriggerTypeRisingEdge;
                         default:
@@ -116,10 +116,10 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                 case COLUMN_READ_ADDRESS:
                     // The read columns stay blank for channels without read access, so write-only
                     // rows show no stale read settings.
-                    if (_node.IsReadAccess == false)
+                    if (_item.IsReadAccess == false)
                         return string.Empty;
 
-                    intString = converter.GetInteger(_node.usReadOffset,
+                    intString = converter.GetInteger(_item.usReadOffset,
                         Core.LanguageModel.TypeClass.UINT);
                     if (intString == null)
                         return string.Empty;
@@ -127,42 +127,42 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                         return intString;
 
                 case COLUMN_READ_LENGTH:
-                    if (_node.IsReadAccess == false)
+                    if (_item.IsReadAccess == false)
                         return string.Empty;
 
                     // The length is returned as a number, not a string. Column values are plain
                     // objects.
-                    return _node.usReadLength;
+                    return _item.usReadLength;
 
                 case COLUMN_ERROR_HANDLING:
-                    if (_node.IsReadAccess == false)
+                    if (_item.IsReadAccess == false)
                         return string.Empty;
 
                     // The error handling column applies only to read access: it shows either keep
                     // last value or set to zero.
-                    if (_node.bKeepLastValue)
+                    if (_item.bKeepLastValue)
                         return strings.KeepLastValue;
                     else
                         return strings.SetToZero;
 
                 case COLUMN_WRITE_ADDRESS:
                     // The write columns stay blank for channels without write access.
-                    if (_node.IsWriteAccess == false)
+                    if (_item.IsWriteAccess == false)
                         return string.Empty;
 
-                    return converter.GetInteger(_node.usWriteOffset,
+                    return converter.GetInteger(_item.usWriteOffset,
                         Core.LanguageModel.TypeClass.UINT);
 
                 case COLUMN_WRITE_LENGTH:
-                    if (_node.IsWriteAccess == false)
+                    if (_item.IsWriteAccess == false)
                         return string.Empty;
             
-                    return _node.usWriteLength;
+                    return _item.usWriteLength;
 
                 case COLUMN_COMMENT:
-                    if (_node.stComment == null)
+                    if (_item.stComment == null)
                         return string.Empty;
-                    return _node.stComment;
+                    return _item.stComment;
 
                 default:
                     // An unknown column index shows a single space.

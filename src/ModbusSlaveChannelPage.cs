@@ -157,7 +157,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 			{
 				// if the modbus slave device does not implement the number of required channels
 				// the devicewizard shows an error message
-				this.GetMaxChannels();
+				this.UpdateMaxChannels();
 			}
 			catch(Exception ex)
 			{
@@ -196,7 +196,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 			try
 			{
 				// at times we see the size exception reported to the user, here we make sure that it does not happen
-				this.GetMaxChannels();
+				this.UpdateMaxChannels();
 			}
 			catch(Exception ex)
 			{
@@ -209,7 +209,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 
 		// tries to find the required number of channel and stores it in the modbus channel model
 		// with this knowledge we can prevent the user from including too many channels in the TreeTable
-		private void GetMaxChannels()
+		private void UpdateMaxChannels()
 		{
 			// Only a ChannelData instance takes its limit from the libraries; other IChannelData
 			// implementations keep their own MaxChannels.
@@ -321,7 +321,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 			{
 				// if the modbus slave device does not implement the number of required channels
 				// the devicewizard shows an error message
-				this.GetMaxChannels();
+				this.UpdateMaxChannels();
 			}
 			catch(Exception ex)
 			{
@@ -901,9 +901,9 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 			// through the underlying model.
 			if (node.Parent != null)
 			{
-				ModbusNode master = (ModbusNode)node.Parent;
-				master.RemoveChild(node);
-				this.RaiseRemoved(new TreeTableModelEventArgs(master, index, node));
+				ModbusNode parent = (ModbusNode)node.Parent;
+				parent.RemoveChild(node);
+				this.RaiseRemoved(new TreeTableModelEventArgs(parent, index, node));
 			}
 			else
 			{

@@ -269,11 +269,11 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 				// buttons need a selection.
 				_btNew.Enabled = GetNodeCount() < ModbusConstants.MAX_INITS;
 
-				bool bVal = _parametersTree.SelectedNodes.Count > 0;
-				_btDelete.Enabled = bVal;
-				_btEdit.Enabled = bVal;
-				_btMoveDown.Enabled = bVal;
-				_btMoveUp.Enabled = bVal;
+				bool bHasSelection = _parametersTree.SelectedNodes.Count > 0;
+				_btDelete.Enabled = bHasSelection;
+				_btEdit.Enabled = bHasSelection;
+				_btMoveDown.Enabled = bHasSelection;
+				_btMoveUp.Enabled = bHasSelection;
 			}
 		}
 		#endregion
@@ -397,7 +397,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 				}
 				else
 				{
-					uint uiCount = node.ItemData.uiLine;
+					uint uiLine = node.ItemData.uiLine;
 					while (node != null && node.ItemData.bReadOnly)
 					{
 						if (node.ItemData.uiLine < _parametersTree.Nodes.Count)
@@ -408,9 +408,9 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 						{
 							node = null;
 						}
-						uiCount++;
+						uiLine++;
 					}
-					item.uiLine = uiCount;
+					item.uiLine = uiLine;
 					_model.InsertModbusNode((int)item.uiLine - 1, item);
 				}
 
@@ -445,20 +445,20 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 				return;
 			}
 
-			ModbusInitItem currentNode = null;
+			ModbusInitItem currentItem = null;
 			for (int j = 0; j < nodes.Length; j++)
 			{
-				currentNode = nodes[j].ItemData;
-				if (currentNode.uiLine > 1)
+				currentItem = nodes[j].ItemData;
+				if (currentItem.uiLine > 1)
 				{
-					ModbusInitNode sourceNode = GetNode((int)currentNode.uiLine - 2);
-					if (sourceNode == null)
+					ModbusInitNode nodeAbove = GetNode((int)currentItem.uiLine - 2);
+					if (nodeAbove == null)
 					{
 						return;
 					}
 
-					sourceNode.ItemData.uiLine++;
-					currentNode.uiLine--;
+					nodeAbove.ItemData.uiLine++;
+					currentItem.uiLine--;
 				}
 				// The swap only changes line numbers, so sorting by uiLine makes the row order
 				// match them.
@@ -468,10 +468,10 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 			this.SetProjectChange(sender, e);
 			for (int i = 0; i < nodes.Length; i++)
 			{
-				currentNode = nodes[i].ItemData;
-				if (currentNode != null)
+				currentItem = nodes[i].ItemData;
+				if (currentItem != null)
 				{
-					SelectNode((int)currentNode.uiLine - 1);
+					SelectNode((int)currentItem.uiLine - 1);
 				}
 			}
 		}
@@ -487,24 +487,24 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 				return;
 			}
 
-			ModbusInitItem currentNode = null;
+			ModbusInitItem currentItem = null;
 			// Iterating from the end of the selection means that, with rows selected top to
 			// bottom, the lower row moves first. Adjacent selected rows then shift together
 			// instead of trading places.
 			for (int j = nodes.Length - 1; j >= 0; j--)
             {
-				currentNode = nodes[j].ItemData;
+				currentItem = nodes[j].ItemData;
 				// The last row cannot move down. GetNode(uiLine) is the row below, because uiLine
 				// is 1-based.
-				if (currentNode.uiLine < GetNodeCount())
+				if (currentItem.uiLine < GetNodeCount())
 				{
-					ModbusInitNode sourceNode = GetNode((int)currentNode.uiLine);
-					if (sourceNode == null)
+					ModbusInitNode nodeBelow = GetNode((int)currentItem.uiLine);
+					if (nodeBelow == null)
 					{
 						return;
 					}
-					sourceNode.ItemData.uiLine--;
-					currentNode.uiLine++;
+					nodeBelow.ItemData.uiLine--;
+					currentItem.uiLine++;
 					_model.Sort(null, true, new ComparerNode());
 				}
 			}
@@ -512,10 +512,10 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
 			this.SetProjectChange(sender, e);
 			for (int i = 0; i < nodes.Length; i++)
 			{
-				currentNode = nodes[i].ItemData;
-				if (currentNode != null)
+				currentItem = nodes[i].ItemData;
+				if (currentItem != null)
 				{
-					SelectNode((int)currentNode.uiLine - 1);
+					SelectNode((int)currentItem.uiLine - 1);
 				}
 			}
 		}

@@ -48,7 +48,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                 if (!_bInit)
                 {
                     _configPage.register(this);
-                    _configPage.Disposed += (e, s) => { _configPage.unregister(this); };
+                    _configPage.Disposed += (sender, args) => { _configPage.unregister(this); };
                     _bInit = true;
                 }
                 _configPage.Reload();

@@ -54,14 +54,14 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                 if (!this._bInit)
                 {
                     this._slaveConfigPage.register(this);
-                    this._slaveConfigPage.Disposed += (e, s) => { this._slaveConfigPage.unregister(this); };
+                    this._slaveConfigPage.Disposed += (sender, args) => { this._slaveConfigPage.unregister(this); };
                     // The frame and connector ID must be set before the page's Reload below, which
                     // also runs on this first call.
                     this._slaveChannelPage.ConnectorEditorFrame = this.ConnectorEditorFrame;
                     this._slaveChannelPage.ConnectorId = this.ConnectorId;
                     this.ConnectorEditorFrame.OnlineStateChanged += this._slaveChannelPage.OnOnlineStateChanged;
                     APEnvironment.ConfigController.LibCheck.ProjectLazyLoadFinished += this._slaveChannelPage.ProjectLazyLoadFinished;
-                    this._slaveChannelPage.Disposed += (e, s) =>
+                    this._slaveChannelPage.Disposed += (sender, args) =>
                     {
                         this.ConnectorEditorFrame.OnlineStateChanged -= this._slaveChannelPage.OnOnlineStateChanged;
                         APEnvironment.ConfigController.LibCheck.ProjectLazyLoadFinished -= this._slaveChannelPage.ProjectLazyLoadFinished;
@@ -71,7 +71,7 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus
                     this._initPage.ConnectorEditorFrame = ConnectorEditorFrame;
                     this._initPage.ConnectorId = ConnectorId;
                     this.ConnectorEditorFrame.OnlineStateChanged += this._initPage.OnOnlineStateChanged;
-                    this._initPage.Disposed += (e, s) =>
+                    this._initPage.Disposed += (sender, args) =>
                     {
                         this.ConnectorEditorFrame.OnlineStateChanged -= this._initPage.OnOnlineStateChanged;
                     };

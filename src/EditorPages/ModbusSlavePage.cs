@@ -159,10 +159,10 @@ namespace  PELTELOR.ElreVia.DeviceEditorModbus.EditorPages
         {
             get
             {
-                var eo = ConnectorEditorFrame as IHasOnlineMode;
-                if (eo == null)
+                var onlineModeFrame = ConnectorEditorFrame as IHasOnlineMode;
+                if (onlineModeFrame == null)
                     return default(OnlineState);
-                return eo.OnlineState;
+                return onlineModeFrame.OnlineState;
             }
         }
 

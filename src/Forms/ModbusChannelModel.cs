@@ -786,22 +786,22 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Forms
 		/// <returns>The maximum value for the read input</returns>
 		private ushort GetMaxReadLength()
 		{
-			ushort readLength = 0;
+			ushort maxReadLength = 0;
 			if (LegacyConfig)
 			{
 				// Legacy caps are the same for read and write; otherwise bit codes allow 2000 and
 				// register codes allow 125.
-				readLength = 98;
+				maxReadLength = 98;
 			}
 			else if (IsBitAccess(this.FunctionCode))
 			{
-				readLength = 2000;
+				maxReadLength = 2000;
 			}
 			else
 			{
-				readLength = 125;
+				maxReadLength = 125;
 			}
-			return readLength;
+			return maxReadLength;
 		}
 
 		/// <summary>
@@ -810,26 +810,26 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.Forms
 		/// <returns>The maximum value for the write length input</returns>
 		private ushort GetMaxWriteLength()
 		{
-			ushort writeLength = 0;
+			ushort maxWriteLength = 0;
 			if (LegacyConfig)
 			{
-				writeLength = 98;
+				maxWriteLength = 98;
 			}
 			else if (IsBitAccess(this.FunctionCode))
 			{
 				// Bit writes are capped at 1968, ReadWriteMultipleRegisters at 121 and other
 				// register writes at 123.
-				writeLength = 1968;
+				maxWriteLength = 1968;
 			}
 			else if (this.FunctionCode == MBFunctionCode.ReadWriteMultipleRegisters)
 			{
-				writeLength = 121;
+				maxWriteLength = 121;
 			}
 			else
 			{
-				writeLength = 123;
+				maxWriteLength = 123;
 			}
-			return writeLength;
+			return maxWriteLength;
 		}
 
 		/// <summary>

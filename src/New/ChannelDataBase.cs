@@ -78,10 +78,10 @@ namespace PELTELOR.ElreVia.DeviceEditorModbus.New
             LegacyChannelData legacyData = new LegacyChannelData();
             ChannelData data = new ChannelData();
 
-            var masterFcs = new ModbusHelper().LoadSlaveFunctionCodes(con);
+            var useExtendedFunctionSet = new ModbusHelper().LoadSlaveFunctionCodes(con);
 
             // Recreate presets
-            var presetFactory = PresetFactory.Create(con, masterFcs);
+            var presetFactory = PresetFactory.Create(con, useExtendedFunctionSet);
 
             foreach (ModbusChannelItem item in legacyData.LoadSlaveChannels(con))
             {
