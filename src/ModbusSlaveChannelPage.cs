@@ -15,7 +15,6 @@ using PELTELOR.ElreVia.OnlineUI;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
 
